@@ -1,0 +1,7 @@
+namespace PluginWebSocket.Servers.Base.Communication
+{
+    public interface IConfigurable<TConfiguration>
+    {
+        TConfiguration Configuration { get; }
+    }
+}

@@ -1,0 +1,8 @@
+namespace PluginWebSocket
+{
+	public enum WebSocketProtocol
+	{
+		WebSocket,
+		WebSocketSecure
+	}
+}

@@ -1,0 +1,10 @@
+namespace Internals.Synchronization.Properties
+{
+	internal interface IThreadSafeProperty<out TValue>
+	{
+		TValue UnsafeValue { get; }
+
+		bool OnlySafeValue { get; }
+		TValue SafeValue { get; }
+	}
+}

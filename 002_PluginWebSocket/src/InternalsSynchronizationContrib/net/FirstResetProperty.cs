@@ -1,0 +1,10 @@
+namespace Internals.Synchronization.Properties {
+    internal sealed class FirstResetProperty : SingleResetProperty<bool> {
+        public FirstResetProperty(bool value)
+            : base(value, !value) {
+        }
+        public FirstResetProperty()
+            : this(true) {
+        }
+    }
+}

@@ -1,0 +1,7 @@
+namespace Internals.Collections.Generic
+{
+	internal interface IArticle<out TIdentifier>
+	{
+		TIdentifier Id { get; }
+	}
+}

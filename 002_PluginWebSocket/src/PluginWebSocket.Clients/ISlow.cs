@@ -1,0 +1,7 @@
+namespace Internals.Synchronization
+{
+	internal interface ISlow<out T>
+	{
+		T Value { get; }
+	}
+}

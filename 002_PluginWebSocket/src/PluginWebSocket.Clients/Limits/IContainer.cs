@@ -1,0 +1,7 @@
+namespace Internals.Limits
+{
+	internal interface IContainer<in T>
+	{
+		bool Contains(T value);
+	}
+}

@@ -1,0 +1,9 @@
+using System.Net.WebSockets;
+
+namespace PluginWebSocket.Data
+{
+	public interface IWebSocketData
+	{
+		WebSocketMessageType MessageType { get; }
+	}
+}

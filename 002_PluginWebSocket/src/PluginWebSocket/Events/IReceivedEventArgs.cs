@@ -1,0 +1,7 @@
+namespace PluginWebSocket.Events
+{
+	public interface IReceivedEventArgs<out TData>
+	{
+		TData Data { get; }
+	}
+}

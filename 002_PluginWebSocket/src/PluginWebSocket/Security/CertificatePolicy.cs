@@ -1,0 +1,14 @@
+namespace PluginWebSocket.Security
+{
+	public enum CertificateValidationMethod
+	{
+		None = 0,
+		AlwaysTrust,
+		Basic,
+		Conditional,
+		Default,
+		Extended,
+		Full,
+		NeverTrust
+	}
+}

@@ -1,0 +1,9 @@
+using System;
+
+namespace PluginWebSocket.Servers.Base.Communication
+{
+	public interface IConfiguration
+	{
+		WebSocketUri Uri { get; }
+	}
+}

@@ -1,0 +1,4 @@
+namespace PluginWebSocket.Servers.Base.Communication.Callbacks
+{
+	public delegate bool ConnectionChangedCallback(bool isAlive);
+}

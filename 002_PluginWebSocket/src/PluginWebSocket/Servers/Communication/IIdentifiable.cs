@@ -1,0 +1,9 @@
+using Internals.Collections.Generic;
+
+namespace PluginWebSocket.Communication
+{
+	public interface IIdentifiable<out TIdentifier>
+	{
+		TIdentifier Id { get; }
+	}
+}
