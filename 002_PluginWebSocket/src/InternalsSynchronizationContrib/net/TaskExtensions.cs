@@ -226,14 +226,14 @@ namespace Internals.Synchronization.Tasks.Extensions {
         public static ConfiguredTaskAwaitable GetAwaitable(Task task, bool continueOnCapturedContext) {
             return task.ConfigureAwait(continueOnCapturedContext);
         }
-        public static ConfiguredTaskAwaitable GetAwaitable(Task task) {
+        public static ConfiguredTaskAwaitable GetAwaitable(this Task task) {
             return GetAwaitable(task, false);
         }
 
         public static ConfiguredTaskAwaitable<T> GetAwaitable<T>(Task<T> task, bool continueOnCapturedContext) {
             return task.ConfigureAwait(continueOnCapturedContext);
         }
-        public static ConfiguredTaskAwaitable<T> GetAwaitable<T>(Task<T> task) {
+        public static ConfiguredTaskAwaitable<T> GetAwaitable<T>(this Task<T> task) {
             return GetAwaitable<T>(task, false);
         }
 

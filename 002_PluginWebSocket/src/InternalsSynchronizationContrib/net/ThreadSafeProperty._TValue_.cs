@@ -9,6 +9,9 @@ namespace Internals.Synchronization.Properties {
         public ThreadSafeProperty(TValue value, IReaderWriterLockProvider provider)
             : base(value, provider) {
         }
+        public ThreadSafeProperty(TValue value, bool readerWriter, bool onlySafeValue)
+            : this(value, readerWriter ? ReaderWriterLockProvider.Provider : MonitoredLockProvider.Provider, onlySafeValue) {
+        }
         public ThreadSafeProperty(TValue value, bool readerWriter)
             : this(value, readerWriter, false) {
         }

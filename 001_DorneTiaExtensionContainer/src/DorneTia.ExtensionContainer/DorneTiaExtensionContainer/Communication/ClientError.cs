@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using DorneTiaExtensionContainer.Communication.Data;
-using DorneTiaExtensionContainer.Internals.Collections.Generic.Extensions;
+using Internals.Collections.Generic.Extensions;
 
 namespace DorneTiaExtensionContainer.Communication
 {

@@ -11,4 +11,8 @@ namespace PluginWebSocket.Servers.Base
 	{
 		ReadOnlyCollection<TWebSocketClient> Clients { get; }
 	}
+
+	public interface IMultiWebSocketServer<TConfiguration, TRequest, TConnection, TWebSocketClient> : IWebSocketServer<TConfiguration, TRequest, TConnection>, IMultiWebSocketServer<TWebSocketClient>
+	{
+	}
 }

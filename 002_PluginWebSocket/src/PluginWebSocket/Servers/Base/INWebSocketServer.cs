@@ -11,4 +11,8 @@ namespace PluginWebSocket.Servers.Base
 	{
 		event EventHandler<ClientConnectedEventArgs<TWebSocketClient>> ClientConnected;
 	}
+
+	public interface INWebSocketServer<TConfiguration, TRequest, TConnection, TWebSocketClient> : IWebSocketServer<TConfiguration, TRequest, TConnection>, INWebSocketServer<TWebSocketClient>
+	{
+	}
 }

@@ -10,4 +10,8 @@ namespace PluginWebSocket.Servers.Base
 	{
 		TWebSocketClient Client { get; }
 	}
+
+	public interface ISingleWebSocketServer<TConfiguration, TRequest, TConnection, TWebSocketClient> : IWebSocketServer<TConfiguration, TRequest, TConnection>, ISingleWebSocketServer<TWebSocketClient>
+	{
+	}
 }

@@ -4,8 +4,8 @@ using System.Collections.ObjectModel;
 using System.Threading;
 using PluginWebSocket.Communication;
 using PluginWebSocket.Events;
-using PluginWebSocket.Internals.Disposal;
-using PluginWebSocket.Internals.Synchronization.Properties;
+using Internals.Disposal;
+using Internals.Synchronization.Properties;
 using PluginWebSocket.Servers.Base.Communication;
 using PluginWebSocket.Servers.Common;
 

@@ -1,8 +1,8 @@
 using System;
 using System.Threading;
 using PluginWebSocket.Communication;
-using PluginWebSocket.Internals.Disposal;
-using PluginWebSocket.Internals.Synchronization.Properties;
+using Internals.Disposal;
+using Internals.Synchronization.Properties;
 using PluginWebSocket.Servers.Base.Communication;
 using PluginWebSocket.Servers.Common;
 

@@ -1,5 +1,5 @@
 using System;
-using PluginWebSocket.Internals.Limits;
+using Internals.Limits;
 
 namespace PluginWebSocket.Servers.Common
 {

@@ -6,8 +6,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using PluginWebSocket.Clients;
 using PluginWebSocket.Communication.Exceptions;
-using PluginWebSocket.Communication.Types;
-using PluginWebSocket.Communication.Types.Identifiable;
 using PluginWebSocket.Events;
 using Internals.Collections.Generic;
 using Internals.Synchronization.Tasks.Extensions;

@@ -199,7 +199,7 @@ namespace PluginWebSocket.Clients
                         {
                             if (_client is IKeepAliveProvider client && !client.KeepAliveRunning)
                             {
-                                client.CheckAlive(ConnectionChangedCallback, ConnectionErrorCallback);
+                                client.CheckAlive(ConnectionChangedCallback, ConnectionErrorCallback, null);
                             }
                         }
                     }
@@ -480,10 +480,16 @@ namespace PluginWebSocket.Clients
         public Task CloseAsync(WebSocketCloseStatus closeStatus, string closeStatusDescription) =>
             CloseAsync(closeStatus, closeStatusDescription, CancellationToken.None);
 
+        public virtual Task SendDataAsync(byte[] bytes, CancellationToken lockCancellationToken, CancellationToken sendCancellationToken) =>
+            SendDataAsync(_webSocket.SendDataAsync, bytes, false, lockCancellationToken, sendCancellationToken);
+
         public virtual Task SendDataAsync(byte[] bytes, CancellationToken cancellationToken) =>
             SendDataAsync(bytes, cancellationToken, CancellationToken.None);
 
         public Task SendDataAsync(byte[] bytes) => SendDataAsync(bytes, CancellationToken.None);
+
+        public virtual Task SendDataAsync(string message, CancellationToken lockCancellationToken, CancellationToken sendCancellationToken) =>
+            SendDataAsync(_webSocket.SendDataAsync, WebSocketExtensions.EncodeMessage(message, false), true, lockCancellationToken, sendCancellationToken);
 
         public virtual Task SendDataAsync(string message, CancellationToken cancellationToken) =>
             SendDataAsync(message, cancellationToken, CancellationToken.None);

@@ -10,7 +10,7 @@ using PluginWebSocket.Servers.Common;
 namespace PluginWebSocket.Servers.Base
 {
     public abstract class WebSocketServer<TConfiguration, TRequest, TConnection, TWebSocket> : IWebSocketServer<TConfiguration, TRequest, TConnection>
-        where TRequest : IRequest<TConnection, TWebSocket>
+        where TRequest : Communication.IRequest<TConnection, TWebSocket>
         where TConnection : IConnection<TWebSocket>
     {
         #region Constants

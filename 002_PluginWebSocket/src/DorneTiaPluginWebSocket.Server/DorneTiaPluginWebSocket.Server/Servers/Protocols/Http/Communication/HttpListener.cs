@@ -3,7 +3,7 @@ using System.Net;
 using System.Collections.Generic;
 using System.Threading;
 using PluginWebSocket.Communication;
-using PluginWebSocket.Internals.Limits;
+using Internals.Limits;
 using PluginWebSocket.Servers.Base.Communication;
 
 namespace PluginWebSocket.Servers.Protocols.Http.Communication

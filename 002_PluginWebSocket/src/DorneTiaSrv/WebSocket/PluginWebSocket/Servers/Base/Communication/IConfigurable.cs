@@ -1,7 +1,0 @@
-namespace PluginWebSocket.Servers.Base.Communication
-{
-    public interface IConfigurable<TConfiguration>
-    {
-        TConfiguration Configuration { get; }
-    }
-}

@@ -1,7 +1,0 @@
-namespace Internals.Synchronization
-{
-	internal interface ISlow<out T>
-	{
-		T Value { get; }
-	}
-}

@@ -1,0 +1,148 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Net.WebSockets;
+using System.Text;
+using System.Threading.Tasks;
+using PluginWebSocket;
+using PluginWebSocket.Clients;
+using PluginWebSocket.Events;
+using PluginWebSocket.Servers.Protocols.Tcp;
+using Xunit;
+
+namespace DorneTia.Tests
+{
+	public class TcpServerTests
+	{
+		private static void Echo(WebSocketClientWithUri client)
+		{
+			client.MessageReceived += (_, e) => client.SendDataAsync("echo " + e.Message);
+			client.BytesReceived += (_, e) => client.SendDataAsync(e.Bytes.Reverse().ToArray());
+			client.ReceiveData();
+		}
+
+		[Fact]
+		public async Task MultiServerExchangesTextAndBinaryWithTwoClients()
+		{
+			using var server = new TcpMultiWebSocketServer(WebSocketProtocol.WebSocket, IPAddress.Loopback);
+			var connected = new List<WebSocketClientWithUri>();
+			server.ClientConnected += (_, e) =>
+			{
+				lock (connected)
+					connected.Add(e.Client);
+				Echo(e.Client);
+			};
+			server.Start();
+
+			using var first = WebSocketClientWithUri.Connect(server.Configuration.Uri);
+			using var second = WebSocketClientWithUri.Connect(server.Configuration.Uri);
+			foreach (var client in new[] { first, second })
+			{
+				var message = Wait.For<string>(h => client.MessageReceived += (_, e) => h(e.Message));
+				var bytes = Wait.For<byte[]>(h => client.BytesReceived += (_, e) => h(e.Bytes));
+				client.ReceiveData();
+
+				await client.SendDataAsync("hello");
+				await client.SendDataAsync(new byte[] { 1, 2, 3 });
+
+				Assert.Equal("echo hello", await message);
+				Assert.Equal(new byte[] { 3, 2, 1 }, await bytes);
+			}
+
+			Assert.Equal(2, connected.Count);
+			Assert.Equal(connected, server.Clients);
+		}
+
+		private static async Task<WebSocketClientWithUri> ConnectWithSubProtocolsAsync(WebSocketUri uri)
+		{
+			var webSocket = new ClientWebSocket();
+			webSocket.Options.AddSubProtocol("first");
+			webSocket.Options.AddSubProtocol("second");
+			await webSocket.ConnectAsync(new Uri(uri.ToString()), default).WaitAsync(Wait.Timeout);
+			return new WebSocketClientWithUri(webSocket, uri);
+		}
+
+		[Fact]
+		public async Task SingleServerHoldsItsClientAndTakesANewOneOnceTheFirstHasClosed()
+		{
+			using var server = new TcpSingleWebSocketServer(WebSocketProtocol.WebSocket, IPAddress.Loopback) { IsReusable = true };
+			server.AcceptingRequest += (_, e) => e.SubProtocol = "second";
+			server.ClientConnected += (_, e) => e.Client.ReceiveData();
+			var connected = Wait.For<WebSocketClientWithUri>(h => server.ClientConnected += (_, e) => h(e.Client));
+			server.Start();
+
+			using (var client = await ConnectWithSubProtocolsAsync(server.Configuration.Uri))
+			{
+				Assert.Equal("second", client.SubProtocol);
+				var serverClient = await connected;
+				Assert.Same(serverClient, server.Client);
+				var closed = Wait.For<bool>(h => serverClient.ConnectionClosed += (_, e) => h(e.Aborted));
+				await client.AbortAsync();
+				await closed;
+			}
+
+			var reconnected = Wait.For<WebSocketClientWithUri>(h => server.ClientConnected += (_, e) => h(e.Client));
+			using var next = await ConnectWithSubProtocolsAsync(server.Configuration.Uri);
+			Assert.Same(await reconnected, server.Client);
+		}
+
+		[Fact]
+		public async Task DiagnosticsWriterGetsTheClientsLines()
+		{
+			using var server = new TcpMultiWebSocketServer(WebSocketProtocol.WebSocket, IPAddress.Loopback);
+			server.ClientConnected += (_, e) => Echo(e.Client);
+			server.Start();
+			var writer = new StringWriter();
+
+			using var client = WebSocketClientWithUri.Connect(server.Configuration.Uri, writer);
+			var message = Wait.For<string>(h => client.MessageReceived += (_, e) => h(e.Message));
+			client.ReceiveData();
+			await client.SendDataAsync("ping");
+			await message;
+
+			var lines = writer.ToString();
+			Assert.Contains("Constructor", lines);
+			Assert.Contains("SendMessage", lines);
+			Assert.Contains("MessageReceived", lines);
+			Assert.Contains("echo ping", lines);
+		}
+
+		[Fact]
+		public async Task CheckAliveReportsAPeerThatAborted()
+		{
+			using var server = new TcpMultiWebSocketServer(WebSocketProtocol.WebSocket, IPAddress.Loopback);
+			server.AcceptingRequest += (_, e) => e.KeepAliveInterval = TimeSpan.FromMilliseconds(50);
+			var connected = Wait.For<WebSocketClientWithUri>(h => server.ClientConnected += (_, e) => h(e.Client));
+			server.Start();
+
+			using var client = WebSocketClientWithUri.Connect(server.Configuration.Uri);
+			var serverClient = await connected;
+			var changed = Wait.For<bool>(h => serverClient.ConnectionChanged += (_, e) => h(e.IsAlive));
+			var closed = Wait.For<bool>(h => serverClient.ConnectionClosed += (_, e) => h(e.Aborted));
+			Assert.True(serverClient.CheckAlive());
+
+			await client.AbortAsync();
+
+			Assert.False(await changed);
+			Assert.True(await closed);
+		}
+
+		[Fact]
+		public async Task PlainHttpRequestIsUnhandled()
+		{
+			using var server = new TcpMultiWebSocketServer(WebSocketProtocol.WebSocket, IPAddress.Loopback);
+			var unhandled = Wait.For<string>(h => server.UnhandledRequest += (_, e) => h(e.Request.GetRequestMessage(Wait.Timeout)));
+			server.Start();
+			var uri = server.Configuration.Uri;
+
+			using var socket = new TcpClient();
+			await socket.ConnectAsync(uri.Address, uri.Port);
+			await socket.GetStream().WriteAsync(Encoding.ASCII.GetBytes("GET / HTTP/1.1\r\nHost: localhost\r\n\r\n"));
+
+			Assert.StartsWith("GET / HTTP/1.1", await unhandled);
+		}
+	}
+}
