@@ -5,12 +5,16 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Net.WebSockets;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Threading.Tasks;
 using PluginWebSocket;
 using PluginWebSocket.Clients;
+using PluginWebSocket.Clients.Common;
 using PluginWebSocket.Events;
 using PluginWebSocket.Servers.Protocols.Tcp;
+using PluginWebSocket.Servers.Protocols.Tcp.Communication.Security;
 using Xunit;
 
 namespace DorneTia.Tests
@@ -143,6 +147,54 @@ namespace DorneTia.Tests
 			await socket.GetStream().WriteAsync(Encoding.ASCII.GetBytes("GET / HTTP/1.1\r\nHost: localhost\r\n\r\n"));
 
 			Assert.StartsWith("GET / HTTP/1.1", await unhandled);
+		}
+
+		[Fact]
+		public async Task CloseHandshakeClosesBothSides()
+		{
+			using var server = new TcpMultiWebSocketServer(WebSocketProtocol.WebSocket, IPAddress.Loopback);
+			var connected = Wait.For<WebSocketClientWithUri>(h => server.ClientConnected += (_, e) => h(e.Client));
+			server.Start();
+			using var client = WebSocketClientWithUri.Connect(server.Configuration.Uri);
+			var serverClient = await connected;
+			serverClient.CloseMode = WebSocketCloseMode.Close;
+			var closeReceived = Wait.For<CloseReceivedEventArgs>(h => serverClient.CloseReceived += (_, e) => h(e));
+			var serverClosed = Wait.For<bool>(h => serverClient.ConnectionClosed += (_, e) => h(e.Aborted));
+			serverClient.ReceiveData();
+			client.ReceiveData();
+
+			await client.CloseAsync(WebSocketCloseStatus.NormalClosure, "bye").WaitAsync(Wait.Timeout);
+
+			var received = await closeReceived;
+			Assert.Equal(WebSocketCloseStatus.NormalClosure, received.CloseStatus);
+			Assert.Equal("bye", received.CloseStatusDescription);
+			Assert.False(await serverClosed);
+			Assert.Equal(WebSocketState.Closed, client.State);
+			Assert.Equal(WebSocketState.Closed, serverClient.State);
+		}
+
+		[Fact]
+		public async Task SecureServerEchoesOverTls()
+		{
+			using var key = RSA.Create(2048);
+			var request = new CertificateRequest("CN=127.0.0.1", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+			using var created = request.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(1));
+			using var certificate = X509CertificateLoader.LoadPkcs12(created.Export(X509ContentType.Pfx), null);
+			using var server = new TcpMultiWebSocketServer(WebSocketProtocol.WebSocketSecure, IPAddress.Loopback);
+			server.SecureConnection += (_, e) => e.Configuration = new SslConfiguration(serverCertificate: certificate);
+			server.ClientConnected += (_, e) => Echo(e.Client);
+			server.Start();
+			var uri = server.Configuration.Uri;
+
+			var webSocket = new ClientWebSocket();
+			webSocket.Options.RemoteCertificateValidationCallback = (_, remote, _, _) => remote!.GetCertHashString() == certificate.GetCertHashString();
+			await webSocket.ConnectAsync(new Uri(uri.ToString()), default).WaitAsync(Wait.Timeout);
+			using var client = new WebSocketClientWithUri(webSocket, uri);
+			var message = Wait.For<string>(h => client.MessageReceived += (_, e) => h(e.Message));
+			client.ReceiveData();
+			await client.SendDataAsync("secret");
+
+			Assert.Equal("echo secret", await message);
 		}
 	}
 }

@@ -460,21 +460,24 @@ namespace PluginWebSocket.Clients
             string closeStatusDescription,
             CancellationToken cancellationToken)
         {
+            Task closeTask;
             _cancellationLock.EnterReadLock();
             try
             {
-                if (!(await ReceivesDataAsync(cancellationToken).GetAwaitable()))
+                if (!_factory.Run(() => ReceivesDataAsync(cancellationToken)))
                 {
                     throw new System.InvalidOperationException(
                         "Cannot close the underlying WebSocket connection with a close handshake if no data is received.");
                 }
 
-                await CloseCoreAsync(closeStatus, closeStatusDescription, cancellationToken).GetAwaitable();
+                closeTask = CloseCoreAsync(closeStatus, closeStatusDescription, cancellationToken);
             }
             finally
             {
                 _cancellationLock.ExitReadLock();
             }
+
+            await closeTask.GetAwaitable();
         }
 
         public Task CloseAsync(WebSocketCloseStatus closeStatus, string closeStatusDescription) =>

@@ -617,16 +617,13 @@ namespace PluginWebSocket.Servers.Protocols.Tcp.Communication
             WaitForAvailableData(timeout);
 
             var buffer = new byte[_client.Available];
-            var count = buffer.Length;
+            int count;
             lock (_readerLock)
             {
-                if (_stream.Read(buffer, 0, count) != count)
-                {
-                    throw new IOException(
-                        "The number of bytes read into the buffer does not equal the length of the buffer that stores the bytes read from the TCP client.");
-                }
+                count = _stream.Read(buffer, 0, buffer.Length);
             }
 
+            Array.Resize(ref buffer, count);
             return buffer;
         }
 

@@ -61,6 +61,7 @@ namespace PluginWebSocket.Servers.Protocols.Http.Communication
 		public HttpListener(WebSocketProtocol protocol, IPAddress address, ushort port, Range<ushort> portRange, bool randomPort)
 		{
 			this._listener = new System.Net.HttpListener();
+			this._port = port;
 			switch (protocol)
 			{
 				case WebSocketProtocol.WebSocket:
@@ -115,7 +116,7 @@ namespace PluginWebSocket.Servers.Protocols.Http.Communication
 			this._listenerLock.EnterUpgradeableReadLock();
 			try
 			{
-				ushort port = this.Configuration.Port;
+				ushort port = this._port;
 				if (port != 0)
 				{
 					this.TryStart(port, true);
