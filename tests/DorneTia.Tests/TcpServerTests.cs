@@ -70,6 +70,21 @@ namespace DorneTia.Tests
 		}
 
 		[Fact]
+		public async Task ClientConnectsOverIPv6ThroughTheServersUri()
+		{
+			using var server = new TcpMultiWebSocketServer(WebSocketProtocol.WebSocket, IPAddress.IPv6Loopback);
+			server.ClientConnected += (_, e) => Echo(e.Client);
+			server.Start();
+
+			using var client = WebSocketClientWithUri.Connect(server.Configuration.Uri);
+			var message = Wait.For<string>(h => client.MessageReceived += (_, e) => h(e.Message));
+			client.ReceiveData();
+			await client.SendDataAsync("six");
+
+			Assert.Equal("echo six", await message);
+		}
+
+		[Fact]
 		public async Task SingleServerHoldsItsClientAndTakesANewOneOnceTheFirstHasClosed()
 		{
 			using var server = new TcpSingleWebSocketServer(WebSocketProtocol.WebSocket, IPAddress.Loopback) { IsReusable = true };

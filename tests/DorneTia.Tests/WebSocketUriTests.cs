@@ -9,6 +9,7 @@ namespace DorneTia.Tests
 		[Theory]
 		[InlineData("ws://127.0.0.1:8123", WebSocketProtocol.WebSocket)]
 		[InlineData("wss://10.1.2.3:443", WebSocketProtocol.WebSocketSecure)]
+		[InlineData("ws://[::1]:8123", WebSocketProtocol.WebSocket)]
 		public void ParseAndToStringRoundTrip(string text, WebSocketProtocol protocol)
 		{
 			var uri = WebSocketUri.Parse(text);

@@ -536,7 +536,9 @@ namespace PluginWebSocket
                     throw new InvalidOperationException("Unknown WebSocket protocol.");
             }
 
-            return webSocketIdentifier + UriSeparatorProtocolIp + Address + UriSeparatorIpPort + Port;
+            var address = Address.AddressFamily == AddressFamily.InterNetworkV6 ? "[" + Address + "]" : Address.ToString();
+
+            return webSocketIdentifier + UriSeparatorProtocolIp + address + UriSeparatorIpPort + Port;
         }
 
         public bool Equals(WebSocketUri other)
