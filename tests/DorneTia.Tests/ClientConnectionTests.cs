@@ -2,6 +2,7 @@ using System;
 using System.Net;
 using System.Text.Json;
 using System.Threading.Tasks;
+using DorneTiaExtensionContainer;
 using DorneTiaExtensionContainer.Communication;
 using DorneTiaExtensionContainer.Communication.Connections;
 using DorneTiaExtensionContainer.Communication.Data;
@@ -14,8 +15,6 @@ namespace DorneTia.Tests
 {
 	public sealed class ClientConnectionTests : IDisposable
 	{
-		private static readonly JsonSerializerOptions Options = new JsonSerializerOptions { IncludeFields = true };
-
 		private readonly TcpSingleWebSocketServer _server = new TcpSingleWebSocketServer(WebSocketProtocol.WebSocket, IPAddress.Loopback);
 		private readonly Task<WebSocketClientWithUri> _peer;
 		private readonly ClientConnection _connection;
@@ -24,9 +23,7 @@ namespace DorneTia.Tests
 		{
 			_peer = Wait.For<WebSocketClientWithUri>(h => _server.ClientConnected += (_, e) => h(e.Client));
 			_server.Start();
-			_connection = new ClientConnection(WebSocketClientWithUri.Connect(_server.Configuration.Uri),
-				data => JsonSerializer.Serialize(data, Options),
-				message => JsonSerializer.Deserialize<ResponseData>(message, Options));
+			_connection = new ClientConnection(WebSocketClientWithUri.Connect(_server.Configuration.Uri), Program.Serialize, Program.Deserialize);
 			_connection.Start();
 		}
 
@@ -37,7 +34,7 @@ namespace DorneTia.Tests
 		}
 
 		private ClientRequest CreateRequest(TimeSpan timeout) =>
-			new ClientRequest(data => JsonSerializer.Serialize(data, Options), new ClientCommand("System.Math", "Int32 Max(Int32, Int32)", null), null, timeout, null);
+			new ClientRequest(Program.Serialize, new ClientCommand("System.Math", "Int32 Max(Int32, Int32)", null), null, timeout, null);
 
 		[Fact]
 		public async Task RequestCompletesWithThePeersResponseOfTheSameId()
@@ -45,9 +42,9 @@ namespace DorneTia.Tests
 			var peer = await _peer;
 			peer.MessageReceived += (_, e) =>
 			{
-				var request = JsonSerializer.Deserialize<RequestData>(e.Message, Options);
+				var request = JsonSerializer.Deserialize<RequestData>(e.Message, Program.SerializerOptions);
 				request.command.returnValue = new TypedValueData(7, typeof(int), true);
-				peer.SendDataAsync(JsonSerializer.Serialize(new ResponseData { request = request }, Options));
+				peer.SendDataAsync(Program.Serialize(new ResponseData { request = request }));
 			};
 			peer.ReceiveData();
 			var request = CreateRequest(Wait.Timeout);
@@ -71,7 +68,7 @@ namespace DorneTia.Tests
 		{
 			var received = Wait.For<ClientRequest>(h => _connection.RequestReceived += (_, e) => h(e.Request));
 
-			await (await _peer).SendDataAsync(JsonSerializer.Serialize(new ResponseData { request = new RequestData { id = 4000, command = new CommandData { type = "T", method = "M" } } }, Options));
+			await (await _peer).SendDataAsync(Program.Serialize(new ResponseData { request = new RequestData { id = 4000, command = new CommandData { type = "T", method = "M" } } }));
 
 			var request = await received;
 			Assert.Equal(4000u, request.Id);
