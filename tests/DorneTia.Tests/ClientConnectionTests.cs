@@ -23,7 +23,7 @@ namespace DorneTia.Tests
 		{
 			_peer = Wait.For<WebSocketClientWithUri>(h => _server.ClientConnected += (_, e) => h(e.Client));
 			_server.Start();
-			_connection = new ClientConnection(WebSocketClientWithUri.Connect(_server.Configuration.Uri), Program.Serialize, Program.Deserialize);
+			_connection = new ClientConnection(WebSocketClientWithUri.Connect(_server.Configuration.Uri, Wait.Token), Program.Serialize, Program.Deserialize);
 			_connection.Start();
 		}
 

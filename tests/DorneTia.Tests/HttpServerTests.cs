@@ -20,7 +20,7 @@ namespace DorneTia.Tests
 			};
 			server.Start();
 
-			using var client = WebSocketClientWithUri.Connect(server.Configuration.Uri);
+			using var client = WebSocketClientWithUri.Connect(server.Configuration.Uri, Wait.Token);
 			var message = Wait.For<string>(h => client.MessageReceived += (_, e) => h(e.Message));
 			client.ReceiveData();
 			await client.SendDataAsync("hello");
@@ -44,7 +44,7 @@ namespace DorneTia.Tests
 			server.Start();
 
 			Assert.Equal(port, server.Configuration.Uri.Port);
-			using var client = WebSocketClientWithUri.Connect(server.Configuration.Uri);
+			using var client = WebSocketClientWithUri.Connect(server.Configuration.Uri, Wait.Token);
 			var message = Wait.For<string>(h => client.MessageReceived += (_, e) => h(e.Message));
 			client.ReceiveData();
 			await client.SendDataAsync("hello");

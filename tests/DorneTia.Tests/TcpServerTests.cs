@@ -41,8 +41,8 @@ namespace DorneTia.Tests
 			};
 			server.Start();
 
-			using var first = WebSocketClientWithUri.Connect(server.Configuration.Uri);
-			using var second = WebSocketClientWithUri.Connect(server.Configuration.Uri);
+			using var first = WebSocketClientWithUri.Connect(server.Configuration.Uri, Wait.Token);
+			using var second = WebSocketClientWithUri.Connect(server.Configuration.Uri, Wait.Token);
 			foreach (var client in new[] { first, second })
 			{
 				var message = Wait.For<string>(h => client.MessageReceived += (_, e) => h(e.Message));
@@ -65,7 +65,7 @@ namespace DorneTia.Tests
 			var webSocket = new ClientWebSocket();
 			webSocket.Options.AddSubProtocol("first");
 			webSocket.Options.AddSubProtocol("second");
-			await webSocket.ConnectAsync(new Uri(uri.ToString()), default).WaitAsync(Wait.Timeout);
+			await webSocket.ConnectAsync(new Uri(uri.ToString()), Wait.Token);
 			return new WebSocketClientWithUri(webSocket, uri);
 		}
 
@@ -76,7 +76,7 @@ namespace DorneTia.Tests
 			server.ClientConnected += (_, e) => Echo(e.Client);
 			server.Start();
 
-			using var client = WebSocketClientWithUri.Connect(server.Configuration.Uri);
+			using var client = WebSocketClientWithUri.Connect(server.Configuration.Uri, Wait.Token);
 			var message = Wait.For<string>(h => client.MessageReceived += (_, e) => h(e.Message));
 			client.ReceiveData();
 			await client.SendDataAsync("six");
@@ -116,7 +116,7 @@ namespace DorneTia.Tests
 			server.Start();
 			var writer = new StringWriter();
 
-			using var client = WebSocketClientWithUri.Connect(server.Configuration.Uri, writer);
+			using var client = WebSocketClientWithUri.Connect(server.Configuration.Uri, writer, Wait.Token);
 			var message = Wait.For<string>(h => client.MessageReceived += (_, e) => h(e.Message));
 			client.ReceiveData();
 			await client.SendDataAsync("ping");
@@ -137,7 +137,7 @@ namespace DorneTia.Tests
 			var connected = Wait.For<WebSocketClientWithUri>(h => server.ClientConnected += (_, e) => h(e.Client));
 			server.Start();
 
-			using var client = WebSocketClientWithUri.Connect(server.Configuration.Uri);
+			using var client = WebSocketClientWithUri.Connect(server.Configuration.Uri, Wait.Token);
 			var serverClient = await connected;
 			var changed = Wait.For<bool>(h => serverClient.ConnectionChanged += (_, e) => h(e.IsAlive));
 			var closed = Wait.For<bool>(h => serverClient.ConnectionClosed += (_, e) => h(e.Aborted));
@@ -147,6 +147,22 @@ namespace DorneTia.Tests
 
 			Assert.False(await changed);
 			Assert.True(await closed);
+		}
+
+		[Fact]
+		public async Task StoppedServerAcceptsAgainOnceStarted()
+		{
+			using var server = new TcpMultiWebSocketServer(WebSocketProtocol.WebSocket, IPAddress.Loopback);
+			server.Start();
+			var retrieveEnded = Wait.For<Exception>(h => server.Error += (_, e) => h(e.Exception));
+			server.Stop();
+			await retrieveEnded;
+			var connected = Wait.For<WebSocketClientWithUri>(h => server.ClientConnected += (_, e) => h(e.Client));
+
+			server.Start();
+			using var client = WebSocketClientWithUri.Connect(server.Configuration.Uri, Wait.Token);
+
+			Assert.NotNull(await connected);
 		}
 
 		[Fact]
@@ -170,7 +186,7 @@ namespace DorneTia.Tests
 			using var server = new TcpMultiWebSocketServer(WebSocketProtocol.WebSocket, IPAddress.Loopback);
 			var connected = Wait.For<WebSocketClientWithUri>(h => server.ClientConnected += (_, e) => h(e.Client));
 			server.Start();
-			using var client = WebSocketClientWithUri.Connect(server.Configuration.Uri);
+			using var client = WebSocketClientWithUri.Connect(server.Configuration.Uri, Wait.Token);
 			var serverClient = await connected;
 			serverClient.CloseMode = WebSocketCloseMode.Close;
 			var closeReceived = Wait.For<CloseReceivedEventArgs>(h => serverClient.CloseReceived += (_, e) => h(e));
@@ -203,7 +219,7 @@ namespace DorneTia.Tests
 
 			var webSocket = new ClientWebSocket();
 			webSocket.Options.RemoteCertificateValidationCallback = (_, remote, _, _) => remote!.GetCertHashString() == certificate.GetCertHashString();
-			await webSocket.ConnectAsync(new Uri(uri.ToString()), default).WaitAsync(Wait.Timeout);
+			await webSocket.ConnectAsync(new Uri(uri.ToString()), Wait.Token);
 			using var client = new WebSocketClientWithUri(webSocket, uri);
 			var message = Wait.For<string>(h => client.MessageReceived += (_, e) => h(e.Message));
 			client.ReceiveData();

@@ -1,14 +1,17 @@
 using System;
+using System.Threading;
 using System.Threading.Tasks;
 
 namespace DorneTia.Tests
 {
 	/// <summary>
-	/// Turns the first raise of an event into a task that fails after a bounded time.
+	/// Bounds the tests' waits: the first raise of an event as a task, and a token for connecting.
 	/// </summary>
 	internal static class Wait
 	{
 		public static readonly TimeSpan Timeout = TimeSpan.FromSeconds(10);
+
+		public static CancellationToken Token => new CancellationTokenSource(Timeout).Token;
 
 		public static Task<T> For<T>(Action<Action<T>> subscribe)
 		{

@@ -109,9 +109,9 @@ namespace PluginWebSocket.Servers.Base
                     }
                     var restartRetrieve = false;
                     var listener = server._listener;
-                    var request = listener.EndRetrieveRequest(asyncResult);
                     try
                     {
+                        var request = listener.EndRetrieveRequest(asyncResult);
                         if (listener.IsListening)
                         {
                             if (request == null)
