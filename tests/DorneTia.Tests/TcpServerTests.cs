@@ -85,6 +85,22 @@ namespace DorneTia.Tests
 		}
 
 		[Fact]
+		public async Task MessageLargerThanTheReceiveBufferArrivesWhole()
+		{
+			using var server = new TcpMultiWebSocketServer(WebSocketProtocol.WebSocket, IPAddress.Loopback);
+			server.ClientConnected += (_, e) => Echo(e.Client);
+			server.Start();
+			var text = new string('x', 5000);
+
+			using var client = WebSocketClientWithUri.Connect(server.Configuration.Uri, Wait.Token);
+			var message = Wait.For<string>(h => client.MessageReceived += (_, e) => h(e.Message));
+			client.ReceiveData(256);
+			await client.SendDataAsync(text);
+
+			Assert.Equal("echo " + text, await message);
+		}
+
+		[Fact]
 		public async Task SingleServerHoldsItsClientAndTakesANewOneOnceTheFirstHasClosed()
 		{
 			using var server = new TcpSingleWebSocketServer(WebSocketProtocol.WebSocket, IPAddress.Loopback) { IsReusable = true };
