@@ -9,23 +9,21 @@ namespace DorneTia.Tests
 {
 	public class HttpServerTests
 	{
+		private static async Task AssertAnswersAClientAsync(IHttpWebSocketServer server)
+		{
+			server.ClientConnected += (_, e) => TcpServerTests.Echo(e.Client);
+			server.Start();
+
+			using var client = WebSocketClientWithUri.Connect(server.Configuration.Uri, Wait.Token);
+			await TcpServerTests.AssertEchoedAsync(client, "hello");
+		}
+
 		[Fact]
 		public async Task ServerOnARandomPortAnswersAClient()
 		{
 			using var server = new HttpMultiWebSocketServer(WebSocketProtocol.WebSocket, IPAddress.Loopback);
-			server.ClientConnected += (_, e) =>
-			{
-				e.Client.MessageReceived += (_, m) => e.Client.SendDataAsync("echo " + m.Message);
-				e.Client.ReceiveData();
-			};
-			server.Start();
 
-			using var client = WebSocketClientWithUri.Connect(server.Configuration.Uri, Wait.Token);
-			var message = Wait.For<string>(h => client.MessageReceived += (_, e) => h(e.Message));
-			client.ReceiveData();
-			await client.SendDataAsync("hello");
-
-			Assert.Equal("echo hello", await message);
+			await AssertAnswersAClientAsync(server);
 		}
 
 		[Fact]
@@ -36,20 +34,9 @@ namespace DorneTia.Tests
 			var port = (ushort)((IPEndPoint)probe.LocalEndpoint).Port;
 			probe.Stop();
 			using var server = new HttpSingleWebSocketServer(new WebSocketUri(WebSocketProtocol.WebSocket, IPAddress.Loopback, port));
-			server.ClientConnected += (_, e) =>
-			{
-				e.Client.MessageReceived += (_, m) => e.Client.SendDataAsync("echo " + m.Message);
-				e.Client.ReceiveData();
-			};
-			server.Start();
 
+			await AssertAnswersAClientAsync(server);
 			Assert.Equal(port, server.Configuration.Uri.Port);
-			using var client = WebSocketClientWithUri.Connect(server.Configuration.Uri, Wait.Token);
-			var message = Wait.For<string>(h => client.MessageReceived += (_, e) => h(e.Message));
-			client.ReceiveData();
-			await client.SendDataAsync("hello");
-
-			Assert.Equal("echo hello", await message);
 		}
 	}
 }

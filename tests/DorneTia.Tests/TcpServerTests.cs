@@ -21,11 +21,20 @@ namespace DorneTia.Tests
 {
 	public class TcpServerTests
 	{
-		private static void Echo(WebSocketClientWithUri client)
+		internal static void Echo(WebSocketClientWithUri client)
 		{
 			client.MessageReceived += (_, e) => client.SendDataAsync("echo " + e.Message);
 			client.BytesReceived += (_, e) => client.SendDataAsync(e.Bytes.Reverse().ToArray());
 			client.ReceiveData();
+		}
+
+		internal static async Task AssertEchoedAsync(WebSocketClientWithUri client, string text, int receiveBufferSize = 16384)
+		{
+			var message = Wait.For<string>(h => client.MessageReceived += (_, e) => h(e.Message));
+			client.ReceiveData(receiveBufferSize);
+			await client.SendDataAsync(text);
+
+			Assert.Equal("echo " + text, await message);
 		}
 
 		[Fact]
@@ -77,11 +86,7 @@ namespace DorneTia.Tests
 			server.Start();
 
 			using var client = WebSocketClientWithUri.Connect(server.Configuration.Uri, Wait.Token);
-			var message = Wait.For<string>(h => client.MessageReceived += (_, e) => h(e.Message));
-			client.ReceiveData();
-			await client.SendDataAsync("six");
-
-			Assert.Equal("echo six", await message);
+			await AssertEchoedAsync(client, "six");
 		}
 
 		[Fact]
@@ -93,11 +98,7 @@ namespace DorneTia.Tests
 			var text = new string('x', 5000);
 
 			using var client = WebSocketClientWithUri.Connect(server.Configuration.Uri, Wait.Token);
-			var message = Wait.For<string>(h => client.MessageReceived += (_, e) => h(e.Message));
-			client.ReceiveData(256);
-			await client.SendDataAsync(text);
-
-			Assert.Equal("echo " + text, await message);
+			await AssertEchoedAsync(client, text, 256);
 		}
 
 		[Fact]
@@ -133,10 +134,7 @@ namespace DorneTia.Tests
 			var writer = new StringWriter();
 
 			using var client = WebSocketClientWithUri.Connect(server.Configuration.Uri, writer, Wait.Token);
-			var message = Wait.For<string>(h => client.MessageReceived += (_, e) => h(e.Message));
-			client.ReceiveData();
-			await client.SendDataAsync("ping");
-			await message;
+			await AssertEchoedAsync(client, "ping");
 
 			var lines = writer.ToString();
 			Assert.Contains("Constructor", lines);
@@ -237,11 +235,7 @@ namespace DorneTia.Tests
 			webSocket.Options.RemoteCertificateValidationCallback = (_, remote, _, _) => remote!.GetCertHashString() == certificate.GetCertHashString();
 			await webSocket.ConnectAsync(new Uri(uri.ToString()), Wait.Token);
 			using var client = new WebSocketClientWithUri(webSocket, uri);
-			var message = Wait.For<string>(h => client.MessageReceived += (_, e) => h(e.Message));
-			client.ReceiveData();
-			await client.SendDataAsync("secret");
-
-			Assert.Equal("echo secret", await message);
+			await AssertEchoedAsync(client, "secret");
 		}
 	}
 }
