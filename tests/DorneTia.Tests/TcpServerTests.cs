@@ -69,15 +69,6 @@ namespace DorneTia.Tests
 			Assert.Equal(connected, server.Clients);
 		}
 
-		private static async Task<WebSocketClientWithUri> ConnectWithSubProtocolsAsync(WebSocketUri uri)
-		{
-			var webSocket = new ClientWebSocket();
-			webSocket.Options.AddSubProtocol("first");
-			webSocket.Options.AddSubProtocol("second");
-			await webSocket.ConnectAsync(new Uri(uri.ToString()), Wait.Token);
-			return new WebSocketClientWithUri(webSocket, uri);
-		}
-
 		[Fact]
 		public async Task ClientConnectsOverIPv6ThroughTheServersUri()
 		{
@@ -99,6 +90,15 @@ namespace DorneTia.Tests
 
 			using var client = WebSocketClientWithUri.Connect(server.Configuration.Uri, Wait.Token);
 			await AssertEchoedAsync(client, text, 256);
+		}
+
+		private static async Task<WebSocketClientWithUri> ConnectWithSubProtocolsAsync(WebSocketUri uri)
+		{
+			var webSocket = new ClientWebSocket();
+			webSocket.Options.AddSubProtocol("first");
+			webSocket.Options.AddSubProtocol("second");
+			await webSocket.ConnectAsync(new Uri(uri.ToString()), Wait.Token);
+			return new WebSocketClientWithUri(webSocket, uri);
 		}
 
 		[Fact]
