@@ -64,6 +64,25 @@ namespace DorneTia.Tests
 		}
 
 		[Fact]
+		public async Task PendingRequestEndsWhenTheConnectionCloses()
+		{
+			var peer = await _peer;
+			peer.MessageReceived += (_, e) => peer.AbortAsync();
+			peer.ReceiveData();
+
+			var error = await Assert.ThrowsAsync<TimeoutException>(() => _connection.SendAsync(CreateRequest(TimeSpan.FromMinutes(5))).WaitAsync(Wait.Timeout));
+			Assert.Contains("request", error.Message);
+		}
+
+		[Fact]
+		public async Task RequestOnAClosedConnectionIsRefused()
+		{
+			await _connection.AbortAsync();
+
+			await Assert.ThrowsAsync<InvalidOperationException>(() => _connection.SendAsync(CreateRequest(Wait.Timeout)));
+		}
+
+		[Fact]
 		public async Task MessageWithAnUnknownIdIsARequestReceived()
 		{
 			var received = Wait.For<ClientRequest>(h => _connection.RequestReceived += (_, e) => h(e.Request));

@@ -50,7 +50,7 @@ namespace PluginWebSocket.Communication.Connections
 			[DebuggerBrowsable(DebuggerBrowsableState.Never)]
 			private readonly TIdentifier _id;
 			[DebuggerBrowsable(DebuggerBrowsableState.Never)]
-			private readonly TaskCompletionSource<TResponse> _completed = new TaskCompletionSource<TResponse>();
+			private readonly TaskCompletionSource<TResponse> _completed = new TaskCompletionSource<TResponse>(TaskCreationOptions.RunContinuationsAsynchronously);
 			[DebuggerBrowsable(DebuggerBrowsableState.Never)]
 			private readonly CancellationToken _cancellationToken;
 			#endregion
