@@ -41,6 +41,12 @@ namespace DorneTia.Tests
 			Assert.NotEqual(ClientError.NoError, missing.GetProperty("error").GetProperty("code").GetInt32());
 			Assert.Contains("Nothing", missing.GetProperty("error").GetProperty("message").GetString());
 
+			const string add = """{"request":{"id":6,"command":{"type":"System.Collections.Generic.List`1[System.Int32]","method":"Void Add(Int32)","arguments":{"item":{"type":"Int32","value":1}}}}}""";
+			Assert.Equal(JsonValueKind.Null, (await AskAsync(container, add)).GetProperty("request").GetProperty("command").GetProperty("returnValue").ValueKind);
+			await AskAsync(container, add);
+			var count = await AskAsync(container, """{"request":{"id":8,"command":{"type":"System.Collections.Generic.List`1[System.Int32]","method":"Int32 get_Count()"}}}""");
+			Assert.Equal(2, count.GetProperty("request").GetProperty("command").GetProperty("returnValue").GetProperty("value").GetInt32());
+
 			await container.CloseAsync(WebSocketCloseStatus.NormalClosure, "done");
 			Assert.Equal(0, await run.WaitAsync(Wait.Timeout));
 		}
