@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
 using System.Reflection;
@@ -76,9 +77,10 @@ namespace DorneTiaExtensionContainer
             {
                 Type type = Type.GetType(command.Type, true);
                 MethodInfo method = type.GetMethods().FirstOrDefault(m => m.ToString() == command.Method) ?? throw new MissingMethodException(command.Type, command.Method);
+                IDictionary<string, ClientTypedValue> commandArguments = command.Arguments;
                 object[] arguments = method.GetParameters().Select(parameter => parameter.Name == ClientCommand.ParameterNameContext
                     ? request.Context
-                    : command.Arguments[parameter.Name].Value is JsonElement value ? value.Deserialize(parameter.ParameterType, SerializerOptions) : null).ToArray();
+                    : commandArguments[parameter.Name].Value is JsonElement value ? value.Deserialize(parameter.ParameterType, SerializerOptions) : null).ToArray();
                 object host = method.IsStatic ? null : Hosts.GetOrAdd(type, Activator.CreateInstance);
                 object result = method.Invoke(host, BindingFlags.DoNotWrapExceptions, null, arguments, null);
 
