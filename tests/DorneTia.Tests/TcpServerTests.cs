@@ -38,7 +38,7 @@ namespace DorneTia.Tests
 		}
 
 		[Fact]
-		public async Task MultiServerExchangesTextAndBinaryWithTwoClients()
+		public async Task MultiServerExchangesTextAndBinaryWithClientsConnectingAtOnce()
 		{
 			using var server = new TcpMultiWebSocketServer(WebSocketProtocol.WebSocket, IPAddress.Loopback);
 			var connected = new List<WebSocketClientWithUri>();
@@ -50,9 +50,8 @@ namespace DorneTia.Tests
 			};
 			server.Start();
 
-			using var first = WebSocketClientWithUri.Connect(server.Configuration.Uri, Wait.Token);
-			using var second = WebSocketClientWithUri.Connect(server.Configuration.Uri, Wait.Token);
-			foreach (var client in new[] { first, second })
+			var clients = await Task.WhenAll(Enumerable.Range(0, 8).Select(_ => WebSocketClientWithUri.ConnectAsync(server.Configuration.Uri, Wait.Token)));
+			foreach (var client in clients)
 			{
 				var message = Wait.For<string>(h => client.MessageReceived += (_, e) => h(e.Message));
 				var bytes = Wait.For<byte[]>(h => client.BytesReceived += (_, e) => h(e.Bytes));
@@ -65,8 +64,10 @@ namespace DorneTia.Tests
 				Assert.Equal(new byte[] { 3, 2, 1 }, await bytes);
 			}
 
-			Assert.Equal(2, connected.Count);
+			Assert.Equal(8, connected.Count);
 			Assert.Equal(connected, server.Clients);
+			foreach (var client in clients)
+				client.Dispose();
 		}
 
 		[Fact]
@@ -219,7 +220,7 @@ namespace DorneTia.Tests
 		}
 
 		[Fact]
-		public async Task SecureServerEchoesOverTls()
+		public async Task SecureServerEchoesOverTlsToClientsConnectingAtOnce()
 		{
 			using var key = RSA.Create(2048);
 			var request = new CertificateRequest("CN=127.0.0.1", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
@@ -231,11 +232,16 @@ namespace DorneTia.Tests
 			server.Start();
 			var uri = server.Configuration.Uri;
 
-			var webSocket = new ClientWebSocket();
-			webSocket.Options.RemoteCertificateValidationCallback = (_, remote, _, _) => remote!.GetCertHashString() == certificate.GetCertHashString();
-			await webSocket.ConnectAsync(new Uri(uri.ToString()), Wait.Token);
-			using var client = new WebSocketClientWithUri(webSocket, uri);
-			await AssertEchoedAsync(client, "secret");
+			async Task ConnectAndEchoAsync()
+			{
+				var webSocket = new ClientWebSocket();
+				webSocket.Options.RemoteCertificateValidationCallback = (_, remote, _, _) => remote!.GetCertHashString() == certificate.GetCertHashString();
+				await webSocket.ConnectAsync(new Uri(uri.ToString()), Wait.Token);
+				using var client = new WebSocketClientWithUri(webSocket, uri);
+				await AssertEchoedAsync(client, "secret");
+			}
+
+			await Task.WhenAll(Enumerable.Range(0, 8).Select(_ => ConnectAndEchoAsync()));
 		}
 	}
 }

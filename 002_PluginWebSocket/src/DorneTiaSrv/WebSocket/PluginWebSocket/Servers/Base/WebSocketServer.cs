@@ -25,7 +25,7 @@ namespace PluginWebSocket.Servers.Base
         #region Fields
 
         [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-        private readonly ReaderWriterLockSlim _listenerLock = new ReaderWriterLockSlim();
+        private readonly ReaderWriterLockSlim _listenerLock = new ReaderWriterLockSlim(LockRecursionPolicy.SupportsRecursion);
 
         [DebuggerBrowsable(DebuggerBrowsableState.Never)]
         private readonly IListener<TConfiguration, TRequest, TConnection, TWebSocket> _listener;

@@ -614,13 +614,13 @@ namespace PluginWebSocket.Servers.Protocols.Tcp.Communication
         /// <exception cref="IOException">Thrown when there is a connectivity problem or the connection is already busy.</exception>
         public byte[] Read(TimeSpan timeout)
         {
-            WaitForAvailableData(timeout);
-
-            var buffer = new byte[_client.Available];
+            var buffer = new byte[ReceiveBufferSize];
             int count;
             lock (_readerLock)
             {
-                count = _stream.Read(buffer, 0, buffer.Length);
+                var readTask = _stream.ReadAsync(buffer, 0, buffer.Length);
+                readTask.WaitForCompletionAndCheckStatus(timeout, CancellationToken.None);
+                count = readTask.Result;
             }
 
             Array.Resize(ref buffer, count);
