@@ -49,6 +49,7 @@ namespace DorneTia.Tests
 				Echo(e.Client);
 			};
 			server.Start();
+			var before = server.Clients;
 
 			var clients = await Task.WhenAll(Enumerable.Range(0, 8).Select(_ => WebSocketClientWithUri.ConnectAsync(server.Configuration.Uri, Wait.Token)));
 			foreach (var client in clients)
@@ -66,6 +67,7 @@ namespace DorneTia.Tests
 
 			Assert.Equal(8, connected.Count);
 			Assert.Equal(connected, server.Clients);
+			Assert.Empty(before);
 			foreach (var client in clients)
 				client.Dispose();
 		}
@@ -193,6 +195,42 @@ namespace DorneTia.Tests
 			await socket.GetStream().WriteAsync(Encoding.ASCII.GetBytes("GET / HTTP/1.1\r\nHost: localhost\r\n\r\n"));
 
 			Assert.StartsWith("GET / HTTP/1.1", await unhandled);
+		}
+
+		[Fact]
+		public async Task HandshakeThatListsSeveralConnectionTokensIsAccepted()
+		{
+			using var server = new TcpMultiWebSocketServer(WebSocketProtocol.WebSocket, IPAddress.Loopback);
+			server.Start();
+			var uri = server.Configuration.Uri;
+
+			using var socket = new TcpClient();
+			await socket.ConnectAsync(uri.Address, uri.Port);
+			await socket.GetStream().WriteAsync(Encoding.ASCII.GetBytes("GET / HTTP/1.1\r\nHost: localhost\r\nUpgrade: websocket\r\nConnection: keep-alive, Upgrade\r\nSec-WebSocket-Key: dGhlIHNhbXBsZSBub25jZQ==\r\nSec-WebSocket-Version: 13\r\n\r\n"));
+			var response = new byte[256];
+			var count = await socket.GetStream().ReadAsync(response, Wait.Token);
+
+			Assert.StartsWith("HTTP/1.1 101", Encoding.ASCII.GetString(response, 0, count));
+		}
+
+		[Fact]
+		public async Task ReadsThatTimedOutLeaveTheDataThatArrivesLaterToTheNextRead()
+		{
+			var listener = new TcpListener(IPAddress.Loopback, 0);
+			listener.Start();
+			using var peer = new TcpClient();
+			await peer.ConnectAsync(IPAddress.Loopback, ((IPEndPoint)listener.LocalEndpoint).Port);
+			using var client = new PluginWebSocket.Servers.Protocols.Tcp.Communication.TcpClient(await listener.AcceptTcpClientAsync());
+			listener.Stop();
+
+			Assert.Throws<TimeoutException>(() => client.Read(TimeSpan.FromMilliseconds(50)));
+			await peer.GetStream().WriteAsync(Encoding.ASCII.GetBytes("later"));
+			Assert.Equal("later", client.Read(Encoding.ASCII, Wait.Timeout));
+
+			Assert.Throws<TimeoutException>(() => client.ReadLine(TimeSpan.FromMilliseconds(50)));
+			await peer.GetStream().WriteAsync(Encoding.ASCII.GetBytes("one\r\ntwo\r\n"));
+			Assert.Equal("one", client.ReadLine(Wait.Timeout));
+			Assert.Equal("two", client.ReadLine(TimeSpan.FromSeconds(1)));
 		}
 
 		[Fact]

@@ -34,7 +34,7 @@ namespace PluginWebSocket.Servers.Base
 				this._clientsLock.EnterReadLock();
 				try
 				{
-					return this._clients.AsReadOnly();
+					return new List<TWebSocketClient>(this._clients).AsReadOnly();
 				}
 				finally
 				{

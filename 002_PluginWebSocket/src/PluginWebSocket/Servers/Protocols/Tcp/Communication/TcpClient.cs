@@ -67,6 +67,9 @@ namespace PluginWebSocket.Servers.Protocols.Tcp.Communication
         private Task _checkAliveFaultedTask;
 
         [DebuggerBrowsable(DebuggerBrowsableState.Never)]
+        private Task<string> _readLineTask;
+
+        [DebuggerBrowsable(DebuggerBrowsableState.Never)]
         private bool _isConnected;
 
         [DebuggerBrowsable(DebuggerBrowsableState.Never)]
@@ -618,9 +621,18 @@ namespace PluginWebSocket.Servers.Protocols.Tcp.Communication
             int count;
             lock (_readerLock)
             {
-                var readTask = _stream.ReadAsync(buffer, 0, buffer.Length);
-                readTask.WaitForCompletionAndCheckStatus(timeout, CancellationToken.None);
-                count = readTask.Result;
+                // A read that outlasts the timeout is cancelled, so that it takes none of the data that arrives later
+                using (var cancellationTokenSource = new CancellationTokenSource(timeout))
+                {
+                    try
+                    {
+                        count = _stream.ReadAsync(buffer, 0, buffer.Length, cancellationTokenSource.Token).GetAwaiter().GetResult();
+                    }
+                    catch (OperationCanceledException)
+                    {
+                        throw new TimeoutException("No data has become available to be read within the specified interval.");
+                    }
+                }
             }
 
             Array.Resize(ref buffer, count);
@@ -687,11 +699,18 @@ namespace PluginWebSocket.Servers.Protocols.Tcp.Communication
         /// <exception cref="IOException">Thrown when there is a connectivity problem or the connection is already busy.</exception>
         public string ReadLine(TimeSpan timeout)
         {
-            WaitForAvailableData(timeout);
-
             lock (_readerLock)
             {
-                return _reader.ReadLine();
+                // The reader may hold lines that the socket no longer shows; a line that did not arrive within an earlier timeout is still being read
+                var readLineTask = _readLineTask ?? _reader.ReadLineAsync();
+                if (Task.WaitAny(new Task[] { readLineTask }, timeout) < 0)
+                {
+                    _readLineTask = readLineTask;
+                    throw new TimeoutException("No data has become available to be read within the specified interval.");
+                }
+
+                _readLineTask = null;
+                return readLineTask.GetAwaiter().GetResult();
             }
         }
 

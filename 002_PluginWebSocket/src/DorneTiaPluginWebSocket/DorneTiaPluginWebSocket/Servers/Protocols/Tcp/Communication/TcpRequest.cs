@@ -27,6 +27,10 @@ namespace PluginWebSocket.Servers.Protocols.Tcp.Communication
         [DebuggerBrowsable(DebuggerBrowsableState.Never)]
         private const string HeaderConnectionUpgrade = "Connection: Upgrade";
         [DebuggerBrowsable(DebuggerBrowsableState.Never)]
+        private const string HeaderNameConnection = "Connection";
+        [DebuggerBrowsable(DebuggerBrowsableState.Never)]
+        private const string HeaderValueUpgrade = "Upgrade";
+        [DebuggerBrowsable(DebuggerBrowsableState.Never)]
         private const string HeaderNameSecWebSocketKey = "Sec-WebSocket-Key";
         [DebuggerBrowsable(DebuggerBrowsableState.Never)]
         private const string HeaderNameSecWebSocketProtocol = "Sec-WebSocket-Protocol";
@@ -75,7 +79,7 @@ namespace PluginWebSocket.Servers.Protocols.Tcp.Communication
 
                                 isUpgradeWebSocket = true;
                             }
-                            else if (header.StartsWith(HeaderConnectionUpgrade, StringComparison.OrdinalIgnoreCase))
+                            else if (header.StartsWith(HeaderNameConnection, StringComparison.OrdinalIgnoreCase) && Array.Exists(GetRequestHeaderValue(HeaderNameConnection, new[] { header }).Split(','), token => token.Trim().Equals(HeaderValueUpgrade, StringComparison.OrdinalIgnoreCase)))
                             {
                                 if (isUpgraded)
                                 {
