@@ -48,14 +48,18 @@ namespace Internals.Synchronization {
 
         private void Enter() {
             lock (this._isDisposedLock) {
-                if (Interlocked.Increment(ref this._count) == 1) {
-                    this._unlockedEvent.Reset();
+                lock (this._unlockedEvent) {
+                    if (Interlocked.Increment(ref this._count) == 1) {
+                        this._unlockedEvent.Reset();
+                    }
                 }
             }
         }
         private void Exit() {
-            if (Interlocked.Decrement(ref this._count) == 0) {
-                this._unlockedEvent.Set();
+            lock (this._unlockedEvent) {
+                if (Interlocked.Decrement(ref this._count) == 0) {
+                    this._unlockedEvent.Set();
+                }
             }
         }
 

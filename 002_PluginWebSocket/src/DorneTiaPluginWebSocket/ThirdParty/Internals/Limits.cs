@@ -57,9 +57,9 @@ namespace Internals.Limits
         {
             if (value == null) throw new ArgumentNullException(nameof(value));
             var c = _comparer.Compare(Minimum, value.Minimum);
-            if (c > 0 || c == 0 && (!RangeModes.HasFlag(RangeModes.ExclusiveMinimum) || value.RangeModes.HasFlag(RangeModes.ExclusiveMinimum))) return false;
+            if (c > 0 || c == 0 && RangeModes.HasFlag(RangeModes.ExclusiveMinimum) && !value.RangeModes.HasFlag(RangeModes.ExclusiveMinimum)) return false;
             c = _comparer.Compare(Maximum, value.Maximum);
-            if (c < 0 || c == 0 && (!RangeModes.HasFlag(RangeModes.ExclusiveMaximum) || value.RangeModes.HasFlag(RangeModes.ExclusiveMaximum))) return false;
+            if (c < 0 || c == 0 && RangeModes.HasFlag(RangeModes.ExclusiveMaximum) && !value.RangeModes.HasFlag(RangeModes.ExclusiveMaximum)) return false;
             return true;
         }
 

@@ -49,7 +49,7 @@ namespace Internals.Collections.Generic.Extensions
             var length = array.Length;
             var source = new TInput[length];
             collection.CopyTo(source, arrayIndex);
-            for (var i = arrayIndex; i < length; ++i)
+            for (var i = arrayIndex; i < arrayIndex + collection.Count; ++i)
             {
                 array[i] = converter(source[i]);
             }
