@@ -313,7 +313,7 @@ namespace PluginWebSocket
         }
 
         /// <inheritdoc/>
-        public override bool IsDisposed => base.IsDisposed && (bool)_isDisposed;
+        public override bool IsDisposed => base.IsDisposed && _isDisposed.SafeValue;
 
 
         /// <inheritdoc/>
@@ -332,7 +332,7 @@ namespace PluginWebSocket
             {
                 if (!_isDisposed.UnsafeValue)
                 {
-                    WebSocketUri? uri = ((IWebSocketClient)this).Uri;
+                    WebSocketUri? uri = Uri;
                     WriteLine(WriteMode.Destructor, (uri == null) ? "Disposing WebSocket client ... " : $"Disposing WebSocket client with URI '{uri}' ... ");
 
                     base.Dispose(disposing);

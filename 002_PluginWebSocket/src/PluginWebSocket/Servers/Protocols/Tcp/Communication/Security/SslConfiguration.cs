@@ -5,7 +5,6 @@ using System.Security.Cryptography.X509Certificates;
 
 namespace PluginWebSocket.Servers.Protocols.Tcp.Communication.Security
 {
-    using Internals.Synchronization.Properties;
     using PluginWebSocket.Security;
 
     public sealed class SslConfiguration
@@ -29,13 +28,13 @@ namespace PluginWebSocket.Servers.Protocols.Tcp.Communication.Security
             SslProtocols enabledSslProtocols = SslProtocols.None,
             Boolean checkCertificateRevocation = false)
         {
-            UserCertificateValidationCallback = new ThreadSafeProperty<RemoteCertificateValidationCallback>(userCertificateValidationCallback);
-            UserCertificateSelectionCallback = new ThreadSafeProperty<LocalCertificateSelectionCallback>(userCertificateSelectionCallback);
-            EncryptionPolicy = new ThreadSafeProperty<EncryptionPolicy>(encryptionPolicy);
-            ServerCertificate = new ThreadSafeProperty<X509Certificate>(serverCertificate);
-            ClientCertificateRequired = new ThreadSafeProperty<Boolean>(clientCertificateRequired);
-            EnabledSslProtocols = new ThreadSafeProperty<SslProtocols>(enabledSslProtocols);
-            CheckCertificateRevocation = new ThreadSafeProperty<Boolean>(checkCertificateRevocation);
+            UserCertificateValidationCallback = userCertificateValidationCallback;
+            UserCertificateSelectionCallback = userCertificateSelectionCallback;
+            EncryptionPolicy = encryptionPolicy;
+            ServerCertificate = serverCertificate;
+            ClientCertificateRequired = clientCertificateRequired;
+            EnabledSslProtocols = enabledSslProtocols;
+            CheckCertificateRevocation = checkCertificateRevocation;
         }
     }
 }
