@@ -26,9 +26,6 @@ namespace PluginWebSocket
         private const string _separator = ": ";
 
         [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-        private static readonly Encoding UTF8;
-
-        [DebuggerBrowsable(DebuggerBrowsableState.Never)]
         private readonly TextWriter _writer;
 
         [DebuggerBrowsable(DebuggerBrowsableState.Never)]
@@ -52,8 +49,6 @@ namespace PluginWebSocket
 
         static DiagnosticWebSocketClientWithUri()
         {
-            UTF8 = Encoding.UTF8;
-
             var separatorPadding = WriteMode.ReceiveDataCompleted + _separator;
 
             DefaultPadding = separatorPadding.Length;
@@ -115,7 +110,7 @@ namespace PluginWebSocket
             }
         }
 
-        private void WriteLine(WriteMode mode, byte[] bytes) => WriteLine(mode, (bytes == null) ? null : UTF8.GetString(bytes));
+        private void WriteLine(WriteMode mode, byte[] bytes) => WriteLine(mode, (bytes == null) ? null : Encoding.UTF8.GetString(bytes));
 
         private void WriteLine(WriteMode mode, WebSocketCloseStatus closeStatus, string closeStatusDescription)
         {

@@ -72,8 +72,7 @@ namespace PluginWebSocket.Clients
 		private static WebSocket ConnectCore(WebSocketUri uri, CancellationToken cancellationToken)
 		{
 			var webSocket = new ClientWebSocket();
-			var task = webSocket.ConnectAsync(uri, cancellationToken);
-			task.WaitForCompletionAndCheckStatus(cancellationToken);
+			webSocket.ConnectAsync(uri, cancellationToken).WaitForCompletionAndCheckStatus(cancellationToken);
 
 			return webSocket;
 		}

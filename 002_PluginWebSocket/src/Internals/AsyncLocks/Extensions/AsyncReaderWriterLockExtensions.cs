@@ -27,22 +27,18 @@ namespace Internals.AsyncLocks.Extensions
             switch (type)
             {
                 case LockType.Read:
-                    var readReleaser = await readerWriterLock.ReadLockAsync(cancellationToken);
-                    return readReleaser;
+                    return await readerWriterLock.ReadLockAsync(cancellationToken);
                 case LockType.Upgradeable:
-                    var upgradeableReleaser = await readerWriterLock.UpgradeableReadLockAsync(cancellationToken);
-                    return upgradeableReleaser;
+                    return await readerWriterLock.UpgradeableReadLockAsync(cancellationToken);
                 case LockType.Write:
-                    var writeReleaser = await readerWriterLock.WriteLockAsync(cancellationToken);
-                    return writeReleaser;
+                    return await readerWriterLock.WriteLockAsync(cancellationToken);
                 default: throw new ArgumentException("Unknown lock type: " + type, nameof(type));
             }
         }
 
         private static IDisposable Lock(this AsyncReaderWriterLock readerWriterLock, LockType type, CancellationToken cancellationToken)
         {
-            var task = LockAsync(readerWriterLock, type, cancellationToken);
-            return task.Result;
+            return LockAsync(readerWriterLock, type, cancellationToken).Result;
         }
 
         public static IDisposable ReadLock(this AsyncReaderWriterLock readerWriterLock, CancellationToken cancellationToken = default)

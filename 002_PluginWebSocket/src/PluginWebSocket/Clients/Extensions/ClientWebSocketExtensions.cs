@@ -53,8 +53,7 @@ namespace PluginWebSocket.Clients.Extensions
 		/// <exception cref="ObjectDisposedException">The operation was canceled by <c>Internals.Abstract..::...DisposeOrThrow()</c>.</exception>
 		public static void Connect(this ClientWebSocket webSocket, WebSocketUri uri, CancellationToken cancellationToken)
 		{
-			Task task = webSocket.ConnectAsync(uri, cancellationToken);
-			task.WaitForCompletionAndCheckStatus(cancellationToken);
+			webSocket.ConnectAsync(uri, cancellationToken).WaitForCompletionAndCheckStatus(cancellationToken);
 		}
 
 		/// <summary>

@@ -779,8 +779,7 @@ namespace PluginWebSocket.Servers.Protocols.Tcp.Communication
 
             lock (_writerLock)
             {
-                var writeTask = _stream.WriteAsync(data, 0, data.Length, cancellationToken);
-                writeTask.WaitForCompletionAndCheckStatus(timeout, cancellationToken);
+                _stream.WriteAsync(data, 0, data.Length, cancellationToken).WaitForCompletionAndCheckStatus(timeout, cancellationToken);
             }
         }
 
@@ -936,8 +935,7 @@ namespace PluginWebSocket.Servers.Protocols.Tcp.Communication
         {
             lock (_writerLock)
             {
-                var writeTask = _writer.WriteLineAsync(data);
-                writeTask.WaitForCompletionAndThrowException(timeout);
+                _writer.WriteLineAsync(data).WaitForCompletionAndThrowException(timeout);
             }
         }
 
@@ -969,8 +967,7 @@ namespace PluginWebSocket.Servers.Protocols.Tcp.Communication
         {
             lock (_writerLock)
             {
-                var flushTask = _writer.FlushAsync();
-                flushTask.WaitForCompletionAndThrowException(timeout);
+                _writer.FlushAsync().WaitForCompletionAndThrowException(timeout);
             }
         }
 
