@@ -545,10 +545,10 @@ namespace PluginWebSocket.Clients
         public void ReceiveData(int receiveBufferSize) => ReceiveData(receiveBufferSize, CancellationToken.None);
 
         public void ReceiveData(CancellationToken cancellationToken) =>
-            ReceiveData(16384, cancellationToken);
+            ReceiveData(WebSocketConstants.DefaultReceiveBufferSize, cancellationToken);
 
         public void ReceiveData() =>
-            ReceiveData(16384, CancellationToken.None);
+            ReceiveData(WebSocketConstants.DefaultReceiveBufferSize, CancellationToken.None);
 
         public virtual void CancelReceiveData()
         {
@@ -729,7 +729,7 @@ namespace PluginWebSocket.Clients
                                     if (_isServer &&
                                         _closedByRemote &&
                                         RuntimeInformation.FrameworkDescription
-                                            .StartsWith(".NET Framework", StringComparison.Ordinal))
+                                            .StartsWith(WebSocketConstants.FrameworkDescriptionNetFramework, StringComparison.Ordinal))
                                     {
                                         _webSocket.Abort();
                                     }

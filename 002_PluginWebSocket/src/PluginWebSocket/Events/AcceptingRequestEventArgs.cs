@@ -10,7 +10,7 @@ namespace PluginWebSocket.Events
 
         public string? SubProtocol { get; set; }
 
-        public int ReceiveBufferSize { get; set; } = 16384;
+        public int ReceiveBufferSize { get; set; } = WebSocketConstants.DefaultReceiveBufferSize;
 
         public TimeSpan KeepAliveInterval { get; set; } = WebSocket.DefaultKeepAliveInterval;
 

@@ -234,7 +234,7 @@ namespace PluginWebSocket.Clients.Extensions
 			ReceiveDataAsync(webSocket, receiveBufferSize, false, CancellationToken.None);
 
 		public static Task<IWebSocketData> ReceiveDataAsync(this WebSocket webSocket, bool useByteOrderMark, CancellationToken cancellationToken) =>
-			ReceiveDataAsync(webSocket, 16384, useByteOrderMark, cancellationToken);
+			ReceiveDataAsync(webSocket, WebSocketConstants.DefaultReceiveBufferSize, useByteOrderMark, cancellationToken);
 
 		public static Task<IWebSocketData> ReceiveDataAsync(this WebSocket webSocket, bool useByteOrderMark) =>
 			ReceiveDataAsync(webSocket, useByteOrderMark, CancellationToken.None);

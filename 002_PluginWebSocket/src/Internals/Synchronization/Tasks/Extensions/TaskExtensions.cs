@@ -100,14 +100,14 @@ namespace Internals.Synchronization.Tasks.Extensions {
         /// <param name="cancellationToken">A <see cref="CancellationToken"/> to observe.</param>
         [SuppressMessage("Microsoft.Design", "CA1062:Validate arguments of public methods", Justification = "Grabbing the parameter in the 'WaitForCompletion' method.")]
         public static void WaitForCompletion(this Task task, CancellationToken cancellationToken) {
-            task.WaitForCompletion(-1, cancellationToken);
+            task.WaitForCompletion(Timeout.Infinite, cancellationToken);
         }
         /// <summary>
         ///  Waits for the task to complete execution.
         /// </summary>
         [SuppressMessage("Microsoft.Design", "CA1062:Validate arguments of public methods", Justification = "Grabbing the parameter in the 'WaitForCompletion' method.")]
         public static void WaitForCompletion(this Task task) {
-            task.WaitForCompletion(-1, CancellationToken.None);
+            task.WaitForCompletion(Timeout.Infinite, CancellationToken.None);
         }
 
         /// <summary>
@@ -210,7 +210,7 @@ namespace Internals.Synchronization.Tasks.Extensions {
         ///  methods.</remarks>
         [SuppressMessage("Microsoft.Design", "CA1062:Validate arguments of public methods", Justification = "Grabbing the parameter in the 'WaitForCompletionAndCheckStatus' method.")]
         public static void WaitForCompletionAndCheckStatus(this Task task, CancellationToken cancellationToken, CancellationToken token) {
-            task.WaitForCompletionAndCheckStatus(-1, cancellationToken, token);
+            task.WaitForCompletionAndCheckStatus(Timeout.Infinite, cancellationToken, token);
         }
         /// <summary>
         ///  Waits for the task to complete execution.
@@ -220,7 +220,7 @@ namespace Internals.Synchronization.Tasks.Extensions {
         ///  methods.</remarks>
         [SuppressMessage("Microsoft.Design", "CA1062:Validate arguments of public methods", Justification = "Grabbing the parameter in the 'WaitForCompletionAndCheckStatus' method.")]
         public static void WaitForCompletionAndCheckStatus(this Task task, CancellationToken token) {
-            task.WaitForCompletionAndCheckStatus(-1, CancellationToken.None, token);
+            task.WaitForCompletionAndCheckStatus(Timeout.Infinite, CancellationToken.None, token);
         }
 
         public static ConfiguredTaskAwaitable GetAwaitable(Task task, bool continueOnCapturedContext) {
@@ -250,7 +250,7 @@ namespace Internals.Synchronization.Tasks.Extensions {
         /// <remarks>This method will return a completed task when either an infinite time has elapsed, or the task is
         ///  cancelled.</remarks>
         public static Task Retard(CancellationToken cancellationToken) {
-            return Retard(-1, cancellationToken);
+            return Retard(Timeout.Infinite, cancellationToken);
         }
     }
 }

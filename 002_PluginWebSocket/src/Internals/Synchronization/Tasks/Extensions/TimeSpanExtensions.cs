@@ -3,19 +3,19 @@ namespace Internals.Synchronization.Tasks.Extensions {
 
     internal static class TimeSpanExtensions {
         public static int GetMilliseconds(this TimeSpan ts) {
-            return Convert.ToInt32(ts.Ticks / (10 * 1000));
+            return Convert.ToInt32(ts.Ticks / TimeSpan.TicksPerMillisecond);
         }
         public static int GetSeconds(this TimeSpan ts) {
-            return Convert.ToInt32(ts.Ticks / (10 * 1000 * 1000));
+            return Convert.ToInt32(ts.Ticks / TimeSpan.TicksPerSecond);
         }
         public static int GetMinutes(this TimeSpan ts) {
-            return Convert.ToInt32(ts.Ticks / (10 * 1000 * 1000 * (long)60));
+            return Convert.ToInt32(ts.Ticks / TimeSpan.TicksPerMinute);
         }
         public static int GetHours(this TimeSpan ts) {
-            return Convert.ToInt32(ts.Ticks / (10 * 1000 * 1000 * (long)(60 * 60)));
+            return Convert.ToInt32(ts.Ticks / TimeSpan.TicksPerHour);
         }
         public static int GetDays(this TimeSpan ts) {
-            return Convert.ToInt32(ts.Ticks / (10 * 1000 * 1000 * (long)(60 * 60 * 24)));
+            return Convert.ToInt32(ts.Ticks / TimeSpan.TicksPerDay);
         }
     }
 }

@@ -35,7 +35,7 @@ namespace Internals.Synchronization.Tasks.Extensions {
             }
         }
         public static Task<bool> WaitOneAsync(this WaitHandle waitHandle, CancellationToken cancellationToken) {
-            return waitHandle.WaitOneAsync(-1, cancellationToken);
+            return waitHandle.WaitOneAsync(Timeout.Infinite, cancellationToken);
         }
         public static async Task<bool> WaitOneAsync(this WaitHandle waitHandle, int millisecondsTimeout) {
             if (waitHandle == null) {
@@ -53,7 +53,7 @@ namespace Internals.Synchronization.Tasks.Extensions {
             }
         }
         public static Task<bool> WaitOneAsync(this WaitHandle waitHandle) {
-            return waitHandle.WaitOneAsync(-1);
+            return waitHandle.WaitOneAsync(Timeout.Infinite);
         }
     }
 }
