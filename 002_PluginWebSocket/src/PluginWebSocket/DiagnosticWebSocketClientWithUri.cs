@@ -23,7 +23,7 @@ namespace PluginWebSocket
         public static int DefaultPadding { get; }
 
         [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-        private const string _separator = ": ";
+        private const string Separator = ": ";
 
         [DebuggerBrowsable(DebuggerBrowsableState.Never)]
         private readonly TextWriter _writer;
@@ -49,7 +49,7 @@ namespace PluginWebSocket
 
         static DiagnosticWebSocketClientWithUri()
         {
-            var separatorPadding = WriteMode.ReceiveDataCompleted + _separator;
+            var separatorPadding = WriteMode.ReceiveDataCompleted + Separator;
 
             DefaultPadding = separatorPadding.Length;
         }
@@ -103,7 +103,7 @@ namespace PluginWebSocket
             }
             else
             {
-                var separatorPadding = mode + _separator;
+                var separatorPadding = mode + Separator;
                 var padding = DefaultPadding < 0 ? separatorPadding : separatorPadding.PadRight(DefaultPadding);
 
                 _writer.WriteLine($"{padding}{message}");

@@ -41,9 +41,7 @@ namespace PluginWebSocket.Communication.Connections
 		}
 		#endregion
 
-		#region External.Communication.Services
-		#region Connections
-		#region Connection
+		#region PendingRequest
 		private sealed class PendingRequest : IPendingRequest
 		{
 			#region Fields
@@ -100,8 +98,6 @@ namespace PluginWebSocket.Communication.Connections
 			public Task<TResponse?> WaitForCompletionAsync(TimeSpan timeout, CancellationToken cancellationToken) => WaitForCompletionAsync(timeout.GetMilliseconds(), cancellationToken);
 			#endregion
 		}
-		#endregion
-		#endregion
 		#endregion
 
 		#region Collections

@@ -449,7 +449,7 @@ namespace PluginWebSocket.Servers.Protocols.Tcp.Communication
             
             var keepAliveInterval = KeepAliveInterval;
             var keepAliveTime = KeepAliveTime;
-            var keepAliveTimeSpan = TimeSpan.Equals(keepAliveTime, Timeout.InfiniteTimeSpan) ? DefaultIntegerValue : Convert.ToInt32(keepAliveTime.Ticks / TicksPerMicrosecond);
+            var keepAliveMicroseconds = TimeSpan.Equals(keepAliveTime, Timeout.InfiniteTimeSpan) ? DefaultIntegerValue : Convert.ToInt32(keepAliveTime.Ticks / TicksPerMicrosecond);
 
             var connectionListen = true;
             while (connectionListen && !waitHandle.WaitOne(keepAliveInterval))
@@ -476,7 +476,7 @@ namespace PluginWebSocket.Servers.Protocols.Tcp.Communication
                                     throw new InvalidOperationException("Client socket not available.");
                                 }
 
-                                if (!socket.Poll(keepAliveTimeSpan, SelectMode.SelectRead) || IsDataAvailable())
+                                if (!socket.Poll(keepAliveMicroseconds, SelectMode.SelectRead) || IsDataAvailable())
                                 {
                                     // The socket is not readable or data has arrived in the meantime
                                     isAlive = true;
