@@ -43,7 +43,7 @@ namespace Internals.Synchronization {
 
         #endregion
 
-        [SuppressMessage("Design", "CA1062:VALIDATE_ARGUMENTS_OF_PUBLIC_METHODS", Justification = "No need to grab the condition also.")]
+        [SuppressMessage("Design", "CA1062:Validate arguments of public methods", Justification = "No need to grab the condition also.")]
         public ConditionalCancellationTokenSource(Func<T, bool> condition, T state, TimeSpan timeout) {
             if (condition == null) {
                 throw new ArgumentNullException(nameof(condition));
@@ -58,7 +58,7 @@ namespace Internals.Synchronization {
                 CancellationToken token = cancellationTokenSource.Token;
 
                 while (!this.ExecuteCondition(condition, state)) {
-                    if ((await Tasks.Extensions.TaskExtensions.GetAwaitable<Task>(Tasks.Extensions.TaskExtensions.Retard(timeout, token))).IsCanceled) {
+                    if ((await Tasks.Extensions.TaskExtensions.GetAwaitable<Task>(Tasks.Extensions.TaskExtensions.Delay(timeout, token))).IsCanceled) {
                         break;
                     }
                 }
@@ -71,7 +71,7 @@ namespace Internals.Synchronization {
             }
         }
 
-        [SuppressMessage("Design", "CA1062:VALIDATE_ARGUMENTS_OF_PUBLIC_METHODS", Justification = "Grabbing the parameter in the 'CheckConditionAsync' method.")]
+        [SuppressMessage("Design", "CA1062:Validate arguments of public methods", Justification = "Grabbing the parameter in the 'CheckConditionAsync' method.")]
         private bool ExecuteCondition(Func<T, bool> condition, T state) {
             return this.IsCancellationRequested || this._cancellationTokenSource.IsCancellationRequested || condition.Invoke(state);
         }

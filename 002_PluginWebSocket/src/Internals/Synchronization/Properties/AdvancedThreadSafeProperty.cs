@@ -5,7 +5,7 @@ namespace Internals.Synchronization.Properties {
 
     internal class AdvancedThreadSafeProperty<TValue> : AdvancedThreadSafeProperty<TValue, ReaderWriterLockSlim> {
 
-        [SuppressMessage("Design", "CA1062:VALIDATE_ARGUMENTS_OF_PUBLIC_METHODS", Justification = "No constructor to validate parameter.")]
+        [SuppressMessage("Design", "CA1062:Validate arguments of public methods", Justification = "No constructor to validate parameter.")]
         public AdvancedThreadSafeProperty(TValue value, bool onlySafeValue)
             : base(value, ReaderWriterLockProvider.Provider, onlySafeValue) {
         }

@@ -83,7 +83,7 @@ namespace Internals.Synchronization.Properties {
             }
         }
 
-        [SuppressMessage("Design", "CA1062:VALIDATE_ARGUMENTS_OF_PUBLIC_METHODS", Justification = "Grabbing the parameter.")]
+        [SuppressMessage("Design", "CA1062:Validate arguments of public methods", Justification = "Grabbing the parameter.")]
         public ThreadSafeProperty(TValue value, TProvider provider, bool onlySafeValue) {
             this._value = value;
             if (provider == null) {

@@ -237,20 +237,20 @@ namespace Internals.Synchronization.Tasks.Extensions {
             return GetAwaitable<T>(task, false);
         }
 
-        public static Task<Task> Retard(TimeSpan retardation, CancellationToken cancellationToken) {
-            return Task.WhenAny(Task.Delay(retardation, cancellationToken));
+        public static Task<Task> Delay(TimeSpan delay, CancellationToken cancellationToken) {
+            return Task.WhenAny(Task.Delay(delay, cancellationToken));
         }
-        public static Task<Task> Retard(int millisecondsRetardation, CancellationToken cancellationToken) {
-            return Task.WhenAny(Task.Delay(millisecondsRetardation, cancellationToken));
+        public static Task<Task> Delay(int millisecondsDelay, CancellationToken cancellationToken) {
+            return Task.WhenAny(Task.Delay(millisecondsDelay, cancellationToken));
         }
         /// <summary>
-        ///  Retards an asynchronous method for the specified time.
+        ///  Delays an asynchronous method for the specified time.
         /// </summary>
         /// <param name="cancellationToken">The CancellationToken to observe.</param>
         /// <remarks>This method will return a completed task when either an infinite time has elapsed, or the task is
         ///  cancelled.</remarks>
-        public static Task Retard(CancellationToken cancellationToken) {
-            return Retard(Timeout.Infinite, cancellationToken);
+        public static Task Delay(CancellationToken cancellationToken) {
+            return Delay(Timeout.Infinite, cancellationToken);
         }
     }
 }

@@ -15,7 +15,7 @@ namespace Internals.Synchronization.Tasks.Extensions {
             tcs.TrySetCanceled();
         }
 
-        [SuppressMessage("Design", "CA1062:VALIDATE_ARGUMENTS_OF_PUBLIC_METHODS", Justification = "Grabbing parameter in a private method.")]
+        [SuppressMessage("Design", "CA1062:Validate arguments of public methods", Justification = "Grabbing parameter in a private method.")]
         public static async Task<bool> WaitOneAsync(this WaitHandle waitHandle, int millisecondsTimeout, CancellationToken cancellationToken) {
             if (waitHandle == null) {
                 throw new ArgumentNullException(nameof(waitHandle));
