@@ -1,4 +1,5 @@
 using System.Net;
+using System.Net.Sockets;
 using PluginWebSocket;
 using Xunit;
 
@@ -25,6 +26,12 @@ namespace DorneTia.Tests
 		{
 			Assert.False(WebSocketUri.TryParse("http://127.0.0.1:80", out var uri));
 			Assert.Equal(default, uri);
+		}
+
+		[Fact]
+		public void ResolveAddressTakesAnAddressAsItIsGiven()
+		{
+			Assert.Equal(IPAddress.IPv6Loopback, WebSocketUri.ResolveAddress("::1", new[] { AddressFamily.InterNetwork, AddressFamily.InterNetworkV6 }));
 		}
 	}
 }

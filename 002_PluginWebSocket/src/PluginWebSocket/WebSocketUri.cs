@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.Linq;
 using System.Net;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
@@ -230,7 +231,8 @@ namespace PluginWebSocket
                 var gateways = properties.GatewayAddresses;
                 if (gateways != null && gateways.Count > 0)
                 {
-                    foreach (var unicast in properties.UnicastAddresses)
+                    // The addresses of the families with the higher priority come first.
+                    foreach (var unicast in properties.UnicastAddresses.OrderBy(unicast => addressFamilies?.TakeWhile(addressFamily => addressFamily != unicast.Address.AddressFamily).Count()))
                     {
                         var address = unicast.Address;
 
@@ -423,13 +425,14 @@ namespace PluginWebSocket
         public static IPAddress ResolveAddress(string hostNameOrAddress,
                                                IEnumerable<AddressFamily> addressFamilies)
         {
-            var hostEntry = Dns.GetHostEntry(hostNameOrAddress);
-            if (hostEntry == null)
+            var addresses = Dns.GetHostAddresses(hostNameOrAddress);
+            if (addresses == null)
             {
                 throw new SocketException(Convert.ToInt32(SocketError.HostNotFound));
             }
 
-            foreach (var address in hostEntry.AddressList)
+            // The addresses of the families with the higher priority come first.
+            foreach (var address in addresses.OrderBy(address => addressFamilies?.TakeWhile(addressFamily => addressFamily != address.AddressFamily).Count()))
             {
                 if (addressFamilies == null)
                 {
