@@ -1,7 +1,9 @@
+using System.Linq;
 using System.Net;
 using System.Threading.Tasks;
 using PluginWebSocket;
 using PluginWebSocket.Clients;
+using PluginWebSocket.Communication;
 using PluginWebSocket.Servers.Protocols.Http;
 using Xunit;
 
@@ -37,6 +39,16 @@ namespace DorneTia.Tests
 
 			await AssertAnswersAClientAsync(server);
 			Assert.Equal(port, server.Configuration.Uri.Port);
+		}
+
+		[Fact]
+		public void BoundedRandomNumbersLieFromZeroToTheirMaximum()
+		{
+			var draws = Enumerable.Range(0, 64);
+
+			Assert.All(draws.Select(_ => RandomGenerator.GetInt16(10)), value => Assert.InRange(value, 0, 9));
+			Assert.All(draws.Select(_ => RandomGenerator.GetInt32(10)), value => Assert.InRange(value, 0, 9));
+			Assert.All(draws.Select(_ => RandomGenerator.GetInt64(10)), value => Assert.InRange(value, 0, 9));
 		}
 	}
 }

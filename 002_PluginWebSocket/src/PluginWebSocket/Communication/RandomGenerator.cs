@@ -25,7 +25,7 @@ namespace PluginWebSocket.Communication
 
         public static short GetInt16(short maximum)
         {
-            return Convert.ToInt16(GetInt16() % maximum);
+            return Convert.ToInt16(Math.Abs(GetInt16() % maximum));
         }
 
         public static ushort GetUInt16()
@@ -45,7 +45,7 @@ namespace PluginWebSocket.Communication
 
         public static int GetInt32(int maximum)
         {
-            return GetInt32() % maximum;
+            return Math.Abs(GetInt32() % maximum);
         }
 
         public static int GetInt32(int minimum, int maximum)
@@ -70,7 +70,7 @@ namespace PluginWebSocket.Communication
 
         public static long GetInt64(long maximum)
         {
-            return GetInt64() % maximum;
+            return Math.Abs(GetInt64() % maximum);
         }
 
         public static ulong GetUInt64()
