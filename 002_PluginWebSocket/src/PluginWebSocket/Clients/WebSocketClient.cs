@@ -537,7 +537,7 @@ namespace PluginWebSocket.Clients
 
                     _receiveDataTask = ReceiveDataAsync(receiveBufferSize);
                     _receiveDataCompletedTask = _receiveDataTask
-                        .ContinueWith(ReceiveDataCompletedAsync, TaskScheduler.Default);
+                        .ContinueWith(ReceiveDataCompletedAsync, TaskScheduler.Default).Unwrap();
                 }
             }
         }
@@ -766,6 +766,7 @@ namespace PluginWebSocket.Clients
                             }
 
                             _context.Dispose();
+                            _receiveDataCompletedEvent.Dispose();
 
                             IsDisposed = true;
                         }

@@ -72,7 +72,15 @@ namespace PluginWebSocket.Clients
 		private static WebSocket ConnectCore(WebSocketUri uri, CancellationToken cancellationToken)
 		{
 			var webSocket = new ClientWebSocket();
-			webSocket.ConnectAsync(uri, cancellationToken).WaitForCompletionAndCheckStatus(cancellationToken);
+			try
+			{
+				webSocket.ConnectAsync(uri, cancellationToken).WaitForCompletionAndCheckStatus(cancellationToken);
+			}
+			catch
+			{
+				webSocket.Dispose();
+				throw;
+			}
 
 			return webSocket;
 		}
@@ -93,7 +101,15 @@ namespace PluginWebSocket.Clients
 		public static async Task<WebSocketClientWithUri> ConnectAsync(WebSocketUri uri, TextWriter writer, CancellationToken cancellationToken)
 		{
 			var webSocket = new ClientWebSocket();
-			await webSocket.ConnectAsync(uri, cancellationToken).GetAwaitable();
+			try
+			{
+				await webSocket.ConnectAsync(uri, cancellationToken).GetAwaitable();
+			}
+			catch
+			{
+				webSocket.Dispose();
+				throw;
+			}
 
 			return writer == null
 					? new WebSocketClientWithUri(webSocket, uri)

@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net.WebSockets;
 using System.Text;
 using System.Threading;
@@ -33,7 +34,7 @@ namespace PluginWebSocket.Clients.Extensions
 				throw new ArgumentNullException(nameof(message));
 
 			Encoding encoding = useByteOrderMark ? UTF8_BOM : UTF8;
-			return encoding.GetBytes(message);
+			return encoding.GetPreamble().Concat(encoding.GetBytes(message)).ToArray();
 		}
 
 		/// <summary>
