@@ -12,6 +12,7 @@ using System.Threading.Tasks;
 using PluginWebSocket;
 using PluginWebSocket.Clients;
 using PluginWebSocket.Clients.Common;
+using PluginWebSocket.Clients.Extensions;
 using PluginWebSocket.Events;
 using PluginWebSocket.Servers.Protocols.Tcp;
 using PluginWebSocket.Servers.Protocols.Tcp.Communication.Security;
@@ -73,6 +74,27 @@ namespace DorneTia.Tests
 		}
 
 		[Fact]
+		public async Task MultiServerLetsGoOfAClientThatHasClosed()
+		{
+			using var server = new TcpMultiWebSocketServer(WebSocketProtocol.WebSocket, IPAddress.Loopback);
+			server.ClientConnected += (_, e) => e.Client.ReceiveData();
+			var connected = Wait.For<WebSocketClientWithUri>(h => server.ClientConnected += (_, e) => h(e.Client));
+			server.Start();
+
+			using (var client = WebSocketClientWithUri.Connect(server.Configuration.Uri, Wait.Token))
+			{
+				var serverClient = await connected;
+				var closed = Wait.For<bool>(h => serverClient.ConnectionClosed += (_, e) => h(e.Aborted));
+				await client.AbortAsync();
+				await closed;
+			}
+
+			var reconnected = Wait.For<WebSocketClientWithUri>(h => server.ClientConnected += (_, e) => h(e.Client));
+			using var next = WebSocketClientWithUri.Connect(server.Configuration.Uri, Wait.Token);
+			Assert.Equal(new[] { await reconnected }, server.Clients);
+		}
+
+		[Fact]
 		public async Task ClientConnectsOverIPv6ThroughTheServersUri()
 		{
 			using var server = new TcpMultiWebSocketServer(WebSocketProtocol.WebSocket, IPAddress.IPv6Loopback);
@@ -81,6 +103,13 @@ namespace DorneTia.Tests
 
 			using var client = WebSocketClientWithUri.Connect(server.Configuration.Uri, Wait.Token);
 			await AssertEchoedAsync(client, "six");
+		}
+
+		[Fact]
+		public void TextIsEncodedWithAByteOrderMarkOnlyWhenAsked()
+		{
+			Assert.Equal(new byte[] { 0xEF, 0xBB, 0xBF, (byte)'a' }, WebSocketExtensions.EncodeMessage("a", true));
+			Assert.Equal(new[] { (byte)'a' }, WebSocketExtensions.EncodeMessage("a", false));
 		}
 
 		[Fact]
@@ -129,6 +158,17 @@ namespace DorneTia.Tests
 		}
 
 		[Fact]
+		public async Task ServerThatNamesNoSubProtocolTakesTheClientsFirst()
+		{
+			using var server = new TcpMultiWebSocketServer(WebSocketProtocol.WebSocket, IPAddress.Loopback);
+			server.Start();
+
+			using var client = await ConnectWithSubProtocolsAsync(server.Configuration.Uri);
+
+			Assert.Equal("first", client.SubProtocol);
+		}
+
+		[Fact]
 		public async Task DiagnosticsWriterGetsTheClientsLines()
 		{
 			using var server = new TcpMultiWebSocketServer(WebSocketProtocol.WebSocket, IPAddress.Loopback);
@@ -150,7 +190,11 @@ namespace DorneTia.Tests
 		public async Task CheckAliveReportsAPeerThatAborted()
 		{
 			using var server = new TcpMultiWebSocketServer(WebSocketProtocol.WebSocket, IPAddress.Loopback);
-			server.AcceptingRequest += (_, e) => e.KeepAliveInterval = TimeSpan.FromMilliseconds(50);
+			server.AcceptingRequest += (_, e) =>
+			{
+				e.KeepAliveInterval = TimeSpan.FromMilliseconds(50);
+				e.KeepAliveTime = TimeSpan.FromHours(1);
+			};
 			var connected = Wait.For<WebSocketClientWithUri>(h => server.ClientConnected += (_, e) => h(e.Client));
 			server.Start();
 
@@ -279,6 +323,12 @@ namespace DorneTia.Tests
 				await AssertEchoedAsync(client, "secret");
 			}
 
+			using (var plain = new TcpClient())
+			{
+				await plain.ConnectAsync(uri.Address, uri.Port);
+				await plain.GetStream().WriteAsync(Encoding.ASCII.GetBytes("GET / HTTP/1.1\r\nHost: localhost\r\n\r\n"));
+				Assert.Equal(0, await plain.GetStream().ReadAsync(new byte[256], Wait.Token));
+			}
 			await Task.WhenAll(Enumerable.Range(0, 8).Select(_ => ConnectAndEchoAsync()));
 		}
 	}

@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
+using System.Net.WebSockets;
 using System.Threading;
+using PluginWebSocket.Clients;
 using PluginWebSocket.Communication;
 using PluginWebSocket.Events;
 using Internals.Disposal;
@@ -80,6 +82,12 @@ namespace PluginWebSocket.Servers.Base
 						DisposeHelper.ThrowObjectDisposedException(this.GetType());
 					}
 					
+					// Let go of the clients that are no longer open, as the single server does with its client.
+					foreach (TWebSocketClient client in this._clients.FindAll(client => client is IWebSocketClient webSocketClient && webSocketClient.State != WebSocketState.Open))
+					{
+						(client as IDisposable)?.Dispose();
+						this._clients.Remove(client);
+					}
 					this._clients.Add(this.ConnectClient(webSocket));
 				}
 				finally

@@ -111,7 +111,18 @@ namespace PluginWebSocket.Servers.Base
                     var listener = server._listener;
                     try
                     {
-                        var request = listener.EndRetrieveRequest(asyncResult);
+                        TRequest request;
+                        try
+                        {
+                            request = listener.EndRetrieveRequest(asyncResult);
+                        }
+                        catch when (listener.IsListening)
+                        {
+                            // a request that fails (e.g. its TLS handshake) ends only itself, so retrieving the next one goes on
+                            listener.BeginRetrieveRequest(RetrieveRequest, server);
+                            restartRetrieve = true;
+                            throw;
+                        }
                         if (listener.IsListening)
                         {
                             if (request == null)
@@ -431,6 +442,9 @@ namespace PluginWebSocket.Servers.Base
                         {
                             isRetrievingLock.ExitUpgradeableReadLock();
                         }
+
+                        _retrieveRequestCompletedEvent.Dispose();
+                        _cancellationTokenSource.Dispose();
                     }
                     else
                     {

@@ -33,6 +33,17 @@ namespace PluginWebSocket.Servers.Base.Communication
                     return ConvertContext(task.Result);
                 }
             }
+            else
+            {
+                // The accept goes on after the wait, and nobody takes the WebSocket it yields: dispose it once it is there.
+                task.ContinueWith(acceptTask =>
+                {
+                    if (ConvertContext(acceptTask.Result) is IConnection<TWebSocket> { WebSocket: IDisposable webSocket })
+                    {
+                        webSocket.Dispose();
+                    }
+                }, TaskContinuationOptions.OnlyOnRanToCompletion);
+            }
             return default(TConnection);
         }
 

@@ -390,7 +390,7 @@ namespace PluginWebSocket.Servers.Protocols.Tcp.Communication
                 }
 
                 var socket = innerClient.Client;
-                if (innerClient == null)
+                if (socket == null)
                 {
                     throw new ArgumentException("The socket of the client of the TCP connection is null.", nameof(asyncResult));
                 }
@@ -449,7 +449,7 @@ namespace PluginWebSocket.Servers.Protocols.Tcp.Communication
             
             var keepAliveInterval = KeepAliveInterval;
             var keepAliveTime = KeepAliveTime;
-            var keepAliveMicroseconds = TimeSpan.Equals(keepAliveTime, Timeout.InfiniteTimeSpan) ? DefaultIntegerValue : Convert.ToInt32(keepAliveTime.Ticks / TicksPerMicrosecond);
+            var keepAliveMicroseconds = TimeSpan.Equals(keepAliveTime, Timeout.InfiniteTimeSpan) ? DefaultIntegerValue : Convert.ToInt32(Math.Min(keepAliveTime.Ticks / TicksPerMicrosecond, int.MaxValue));
 
             var connectionListen = true;
             while (connectionListen && !waitHandle.WaitOne(keepAliveInterval))

@@ -70,29 +70,37 @@ namespace PluginWebSocket.Servers.Protocols.Tcp.Communication
             var tcpClient = EndAcceptTcpClient(asyncResult);
 
             TcpClient socketClient;
-            if (Configuration.Uri.Protocol == WebSocketProtocol.WebSocketSecure)
+            try
             {
-                if (asyncResult == null)
+                if (Configuration.Uri.Protocol == WebSocketProtocol.WebSocketSecure)
                 {
-                    throw new ArgumentNullException(nameof(asyncResult));
-                }
+                    if (asyncResult == null)
+                    {
+                        throw new ArgumentNullException(nameof(asyncResult));
+                    }
 
-                var asyncState = asyncResult.AsyncState;
-                if (asyncState == null)
+                    var asyncState = asyncResult.AsyncState;
+                    if (asyncState == null)
+                    {
+                        throw new ArgumentException("Property 'AsyncState' is null.", nameof(asyncResult));
+                    }
+
+                    if (!(asyncState is ISecurable securable))
+                    {
+                        throw new InvalidCastException(string.Format("Unable to cast object of type '{0}' to type '{1}'.", asyncState.GetType(), typeof(ISecurable)));
+                    }
+
+                    socketClient = new TcpClient(tcpClient, securable.Secure());
+                }
+                else
                 {
-                    throw new ArgumentException("Property 'AsyncState' is null.", nameof(asyncResult));
+                    socketClient = new TcpClient(tcpClient);
                 }
-
-                if (!(asyncState is ISecurable securable))
-                {
-                    throw new InvalidCastException(string.Format("Unable to cast object of type '{0}' to type '{1}'.", asyncState.GetType(), typeof(ISecurable)));
-                }
-
-                socketClient = new TcpClient(tcpClient, securable.Secure());
             }
-            else
+            catch
             {
-                socketClient = new TcpClient(tcpClient);
+                tcpClient.Close();
+                throw;
             }
 
             return new TcpRequest(socketClient);

@@ -268,7 +268,8 @@ namespace PluginWebSocket.Servers.Protocols.Tcp.Communication
 
                 if (subProtocol is null)
                 {
-                    webSocketSubProtocol = GetRequestHeaderValue(HeaderNameSecWebSocketProtocol, headers, throwOnError: false);
+                    // The client's first choice, out of the comma-separated list it offers
+                    webSocketSubProtocol = GetRequestHeaderValue(HeaderNameSecWebSocketProtocol, headers, throwOnError: false)?.Split(',')[0].Trim();
                 }
                 else
                 {
