@@ -231,8 +231,7 @@ namespace PluginWebSocket
                 var gateways = properties.GatewayAddresses;
                 if (gateways != null && gateways.Count > 0)
                 {
-                    // The addresses of the families with the higher priority come first.
-                    foreach (var unicast in properties.UnicastAddresses.OrderBy(unicast => addressFamilies?.TakeWhile(addressFamily => addressFamily != unicast.Address.AddressFamily).Count()))
+                    foreach (var unicast in properties.UnicastAddresses.OrderBy(unicast => GetPriority(unicast.Address, addressFamilies)))
                     {
                         var address = unicast.Address;
 
@@ -255,6 +254,12 @@ namespace PluginWebSocket
 
 
             return null;
+        }
+
+        private static int? GetPriority(IPAddress address, IEnumerable<AddressFamily> addressFamilies)
+        {
+            // The number of families listed before the address's own: the lower, the higher its priority.
+            return addressFamilies?.TakeWhile(addressFamily => addressFamily != address.AddressFamily).Count();
         }
 
         private static IPAddress GetAddress(IPEndPoint endpoint)
@@ -431,8 +436,7 @@ namespace PluginWebSocket
                 throw new SocketException(Convert.ToInt32(SocketError.HostNotFound));
             }
 
-            // The addresses of the families with the higher priority come first.
-            foreach (var address in addresses.OrderBy(address => addressFamilies?.TakeWhile(addressFamily => addressFamily != address.AddressFamily).Count()))
+            foreach (var address in addresses.OrderBy(address => GetPriority(address, addressFamilies)))
             {
                 if (addressFamilies == null)
                 {
